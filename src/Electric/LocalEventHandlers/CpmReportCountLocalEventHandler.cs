@@ -1,0 +1,106 @@
+using System;
+using System.Threading.Tasks;
+using Zalvotia.Ics.Cpm;
+using Zalvotia.Ics.Cpm.InventoryManagement;
+using Zalvotia.Ics.Cpm.Records;
+using Zalvotia.Ics.Cpm.Records.Estos;
+using Zalvotia.Ics.Cpm.Records.Etos;
+using Zalvotia.Ics.Cpm.Reports;
+using Zalvotia.Ics.Cpm.Reports.Etos;
+using Volo.Abp.DependencyInjection;
+using Volo.Abp.Domain.Entities.Events;
+using Volo.Abp.EventBus;
+using Volo.Abp.EventBus.Distributed;
+using Volo.Abp.ObjectMapping;
+
+namespace Zalvotia.Ics.Electric.LocalEventHandlers
+{
+    /// <summary>
+    /// cpm工厂统一统计
+    /// </summary>
+    public class CpmReportCountLocalEventHandler : ILocalEventHandler<EntityChangedEventData<CpmRecord>>,ILocalEventHandler<EntityChangedEventData<CpmRecordPlan>>, ITransientDependency
+    {
+        private readonly IDistributedEventBus _eventbus;
+        private readonly ICpmReportAppService _service;
+        private readonly IObjectMapper<CpmApplicationModule> _objectMapper;
+        private readonly ICpmComponentRepository _cpmComponentRepository;
+        public CpmReportCountLocalEventHandler(IDistributedEventBus eventbus, ICpmReportAppService service, IObjectMapper<CpmApplicationModule> objectMapper, ICpmComponentRepository cpmComponentRepository)
+        {
+            _eventbus = eventbus;
+            _service = service;
+            _objectMapper = objectMapper;
+            _cpmComponentRepository = cpmComponentRepository;
+        }
+
+
+        /// <summary>
+        /// Handles a changed production plan entry: publishes it with its component details, then
+        /// republishes the tenant's overall counts.
+        /// </summary>
+        public async Task HandleEventAsync(EntityChangedEventData<CpmRecordPlan> eventData)
+        {
+            var eto = _objectMapper.Map<CpmRecordPlan, CpmRecordPlanEto>(eventData.Entity);
+            // The null check below lets the plan still publish without component fields when the
+            // lookup returns null.
+            var c = await _cpmComponentRepository.GetAsync(eto.CpmComponentId).ConfigureAwait(false);
+            // When the component is missing, the code, type, project and unique number stay as the
+            // mapper left them.
+            if (c != null)
+            {
+                eto.NewComponentType = c.NewComponentType;
+                eto.ComponentCode = c.Code;
+                eto.ProjectInCodeNo = c.ProjectInCodeNo;
+                eto.UniqueNo = c.UniqueNo;
+            }
+
+            await _eventbus.PublishAsync(eto).ConfigureAwait(false);
+
+            // Counts are refreshed only after the plan itself is published, so the count event
+            // always follows the plan event.
+            await DoAsync(eventData.Entity.TenantId).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// Same flow for a production record, but only the component code and unique number are
+        /// copied onto it.
+        /// </summary>
+        public async Task HandleEventAsync(EntityChangedEventData<CpmRecord> eventData)
+        {
+            var eto = _objectMapper.Map<CpmRecord, CpmRecordEto>(eventData.Entity);
+            var c = await _cpmComponentRepository.GetAsync(eto.CpmComponentId).ConfigureAwait(false);
+            if (c != null)
+            {
+                eto.ComponentCode = c.Code;
+                eto.UniqueNo = c.UniqueNo;
+            }
+
+            await _eventbus.PublishAsync(eto).ConfigureAwait(false);
+
+          await  DoAsync(eventData.Entity.TenantId).ConfigureAwait(false);
+        }
+
+
+        /// <summary>
+        /// The counts come from GetCountAsync with no tenant argument; the tenant id of the changed
+        /// entity is only stamped onto the published event.
+        /// </summary>
+        private async Task DoAsync(Guid? tenantId)
+        {
+            var cm = await _service.GetCountAsync().ConfigureAwait(false);
+            var eto = new CpmReportCountEto()
+            {
+                TenantId = tenantId,
+                SbgjPlan =cm.SbgjPlan,
+                SbgjRecord = cm.SbgjRecord,
+                DgzPlan = cm.DgzPlan,
+                DgzRecord = cm.DgzRecord,
+                PhcPlan = cm.PhcPlan,
+                PhcRecord = cm.PhcRecord,
+                AllPlan = cm.AllPlan,
+                AllRecord = cm.AllRecord,
+            };
+
+            await _eventbus.PublishAsync(eto).ConfigureAwait(false);
+        }
+    }
+}
