@@ -136,8 +136,9 @@ public class CpmApplicationAutoMapperProfile : Profile
         CreateMap<CreateCpmMaterialConsumeRecordDto, CpmMaterialConsumeRecord>(MemberList.Source);
         CreateMap<UpdateCpmMaterialConsumeRecordDto, CpmMaterialConsumeRecord>(MemberList.Source);
 
-        // This ignore list matches the record DTO field for field. A display field added to one
-        // should be reviewed for the other.
+        // This ignore list holds the record DTO's display fields plus the serial numbers and
+        // product name that the plan list fills. A display field added to one should be reviewed
+        // for the other.
         CreateMap<CpmRecordPlan, CpmRecordPlanDto>()
             .ForMember(x => x.ProjectName, opt => opt.Ignore())
             .ForMember(x => x.UnitProjectName, opt => opt.Ignore())
@@ -152,7 +153,11 @@ public class CpmApplicationAutoMapperProfile : Profile
             .ForMember(x => x.NewComponentType, opt => opt.Ignore())
             .ForMember(x => x.ProjectInCodeNo, opt => opt.Ignore())
             .ForMember(x => x.CpmComponentState, opt => opt.Ignore())
-            .ForMember(x => x.UniqueNo, opt => opt.Ignore());
+            .ForMember(x => x.UniqueNo, opt => opt.Ignore())
+            .ForMember(x => x.CpmCheckItemSerialNumber, opt => opt.Ignore())
+            .ForMember(x => x.CpmOrderSerialNumber, opt => opt.Ignore())
+            .ForMember(x => x.CpmOrderDetailSerialNumber, opt => opt.Ignore())
+            .ForMember(x => x.Name, opt => opt.Ignore());
         // Unlike the record event, this one also leaves NewComponentType and ProjectInCodeNo
         // unset.
         CreateMap<CpmRecordPlan, CpmRecordPlanEto>()
@@ -218,7 +223,6 @@ public class CpmApplicationAutoMapperProfile : Profile
         CreateMap<CpmGodownEntryDetail, CpmGodownEntryDetailDto>();
         CreateMap<CreateUpdateCpmGodownEntryDetailDto, CpmGodownEntryDetail>(MemberList.Source);
 
-        CreateMap<CpmNewComponentType, CpmNewComponentTypeDto>();
         CreateMap<CreateCpmNewComponentTypeDto, CpmNewComponentType>(MemberList.Source);
         CreateMap<UpdateCpmNewComponentTypeDto, CpmNewComponentType>(MemberList.Source);
     }

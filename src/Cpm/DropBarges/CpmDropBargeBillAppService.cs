@@ -13,7 +13,6 @@ using Microsoft.Extensions.Logging;
 using Volo.Abp;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
-using Volo.Abp.Users;
 
 
 namespace Zalvotia.Ics.Cpm.DropBarges;
@@ -117,7 +116,7 @@ public class CpmDropBargeBillAppService : CrudAppService<CpmDropBargeBill,
             // order detail and its component.
             v.Item1.CpmComponentCode = v.Item3.Code;
             v.Item1.ComponentTypeId =  v.Item3.ComponentTypeId;
-            v.Item1.DetailOrderQuantity = v.Item2.Quantity;
+            v.Item1.DetailOrderQuantity = v.Item2.Count;
             // Each row then makes two further lookups for project and sub-project names, so one
             // page of N bills costs 2N extra queries.
             dto.Add(await MapToGetOutputDtoAsync(v.Item1));

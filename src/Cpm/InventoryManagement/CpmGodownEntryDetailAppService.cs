@@ -7,8 +7,6 @@ using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
 using Volo.Abp.Application.Dtos;
-using Volo.Abp.Content;
-using Zalvotia.Ics.Cpm.Shared;
 
 namespace Zalvotia.Ics.Cpm.InventoryManagement
 {

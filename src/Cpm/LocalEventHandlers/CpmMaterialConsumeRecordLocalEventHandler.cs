@@ -39,12 +39,11 @@ public class CpmMaterialConsumeRecordLocalEventHandler : ILocalEventHandler<Enti
         {
             // The changed record is excluded and its Count added separately, so an edited count is
             // taken from the new value, not the stored one. Example: stored others 30, this record
-            // 5, so OutCount is 35.
+            // 5, so OutCount is 35; once this record is deleted, OutCount is 30.
             var query = (await _consumeRecordRepository.GetQueryableAsync())
                 .Where(_ => _.MaterialId == material.Id && _.Id != entity.Id)
                 .Select(_ => _.Count);
-            // A delete also passes through here, so a deleted record's Count is still added.
-            material.OutCount = await _consumeRecordRepository.AsyncExecuter.SumAsync(query) + entity.Count;
+            material.OutCount = await _consumeRecordRepository.AsyncExecuter.SumAsync(query) + (entity.IsDeleted ? 0 : entity.Count);
             material.Count = material.InCount - material.OutCount;
         }
     }

@@ -45,12 +45,13 @@ public class CpmMaterialRecordLocalEventHandler :
             eto.MaterialCode = material.Code;
             eto.MaterialName = material.Name;
 
-            // Sums every other receipt for the material and adds this one's current Count.
-            // Example: others 100, this 20, OutCount 35 gives InCount 120 and Count 85.
+            // Sums every other receipt for the material and adds this one's current Count unless
+            // it is being deleted. Example: others 100, this 20, OutCount 35 gives InCount 120 and
+            // Count 85; deleting this one gives InCount 100 and Count 65.
             var query = (await _recordRepository.GetQueryableAsync())
                 .Where(_ => _.MaterialId == material.Id && _.Id != entity.Id)
                 .Select(_ => _.Count);
-            material.InCount = await _recordRepository.AsyncExecuter.SumAsync(query) + entity.Count;
+            material.InCount = await _recordRepository.AsyncExecuter.SumAsync(query) + (entity.IsDeleted ? 0 : entity.Count);
             // On-hand is always received minus issued, so it can go negative if issues exceed
             // receipts.
             material.Count = material.InCount - material.OutCount;

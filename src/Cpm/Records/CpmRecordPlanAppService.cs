@@ -98,11 +98,10 @@ public class CpmRecordPlanAppService : CrudAppService<
         var query = await _repository.GetQueryableAsync();
         // Plans whose order, matching order line or component is missing are dropped by these
         // inner joins, so the list and its count can be smaller than the plan table. The order
-        // line's DetailOrderId is a string turned into a Guid by Guid.Parse, so a value that is
-        // not a Guid fails the query or conversion.
+        // line is matched on its own Id and OrderId.
         var linqQuery = from plan in query
                         join order in await _orderRepository.GetQueryableAsync() on plan.OrderId equals order.Id
-                        join detail in await _orderDetailRepository.GetQueryableAsync() on new { plan.DetailOrderId, plan.OrderId } equals new { DetailOrderId = Guid.Parse(detail.DetailOrderId), OrderId = detail.CpmOrderId }
+                        join detail in await _orderDetailRepository.GetQueryableAsync() on new { plan.DetailOrderId, plan.OrderId } equals new { DetailOrderId = detail.Id, OrderId = detail.OrderId }
                         join component in await _cpmComponentRepository.GetQueryableAsync() on plan.CpmComponentId equals component.Id
                         select new
                         {

@@ -7,7 +7,6 @@ using Zalvotia.Ics.Cpm.Enums;
 using Zalvotia.Ics.Cpm.InventoryManagement;
 using Zalvotia.Ics.Cpm.Orders;
 using Zalvotia.Ics.Cpm.Reports.Day;
-using Zalvotia.Ics.ProjectManagement.Plannings;
 using Zalvotia.Ics.ProjectManagement.Projects;
 using Volo.Abp.Domain.Repositories;
 
@@ -17,6 +16,10 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
 {
     public async Task<List<CpmReportMonthlyDto>> GetListMonthlyAsync(CpmReportMonthlyRequestDto input, CpmComponentState? cpmComponentState)
     {
+        var projects = await _projectInfoRepository.GetListAsync();
+        var unitProjects = await _unitProjectRepository.GetListAsync();
+        var partProjects = await _partProjectRepository.GetListAsync();
+
         var orderQuery = await _orderRepository.GetQueryableAsync();
         var orderDetailQuery = await _orderDetailRepository.GetQueryableAsync();
         var CpmComponentQuery = await _cpmComponentRepository.GetQueryableAsync();

@@ -5,7 +5,6 @@ using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
 using AutoMapper;
 using Zalvotia.Ics.Cpm.InventoryManagement;
-using Zalvotia.Ics.Cpm.ProductionManagement;
 using Zalvotia.Ics.Cpm.Reports.Day;
 using Zalvotia.Ics.ProjectManagement.Projects;
 using Microsoft.Extensions.Logging;

@@ -1,4 +1,3 @@
-using Zalvotia.Ics.Cpm.Permissions;
 using Zalvotia.Ics.Cpm.Reports.Day;
 using Zalvotia.Ics.Cpm.Reports.Dtos;
 using Zalvotia.Ics.ProjectManagement.Projects;

@@ -149,7 +149,7 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
                         component.Godown == null &&
                         component.SendOutDeliveryTime == null &&
                         component.SendOutDeliveryTime == null &&
-                        component.DropBargeTime == null
+                        component.DropBargesTime == null
                     )
                     {
                         item.OrderCount = 0;
@@ -165,7 +165,7 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
                 item.PartProjectId = partProject.Id;
                 item.PartProjectName = partProject.Name;
 
-                item.NewComponentType = detailOrder.ComponentType;
+                item.NewComponentType = detailOrder.NewComponentType;
                 item.DetailOrderCode = detailOrder.Code;
                 item.DetailOrderId = detailOrder.Id;
 
@@ -319,7 +319,7 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
                 item.UnitProjectId = unitProject.Id;
                 item.UnitProjectName = unitProject.Name;
 
-                item.NewComponentType = detailOrder.ComponentType;
+                item.NewComponentType = detailOrder.NewComponentType;
                 item.DetailOrderCode = detailOrder.Code;
                 item.DetailOrderId = detailOrder.Id;
 
@@ -398,17 +398,20 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
         // 计算NowCompleteCount
         foreach (var item in allList)
         {
-            // SingleOrDefault throws if the period list holds two rows with the same project, unit
-            // project and detail order. Each progress list must therefore be unique on that key.
+            // The lists join components, drop-barge bills and godown entries, which share detail
+            // orders, so a row is matched on its object type as well as project, unit project and
+            // detail order.
             var lastItem = lastList.SingleOrDefault(p => p.ProjectId == item.ProjectId &&
                                                          p.UnitProjectId == item.UnitProjectId &&
-                                                         p.DetailOrderId == item.DetailOrderId);
+                                                         p.DetailOrderId == item.DetailOrderId &&
+                                                         p.RecordObjectType == item.RecordObjectType);
             if (lastItem != null)
                 item.LastCount += lastItem.TotelCount;
 
             var nowItem = result.SingleOrDefault(p => p.ProjectId == item.ProjectId &&
                                                       p.UnitProjectId == item.UnitProjectId &&
-                                                      p.DetailOrderId == item.DetailOrderId);
+                                                      p.DetailOrderId == item.DetailOrderId &&
+                                                      p.RecordObjectType == item.RecordObjectType);
             if (nowItem != null)
                 item.NowCount += nowItem.TotelCount;
 

@@ -1,7 +1,6 @@
 using Zalvotia.Ics.Cpm.InventoryManagement;
 using Zalvotia.Ics.Cpm.Records;
 using Zalvotia.Ics.Cpm.Records.Estos;
-using Zalvotia.Ics.ProjectManagement.ConstructionPlan.Estos;
 using System;
 using System.Threading.Tasks;
 using Volo.Abp;
