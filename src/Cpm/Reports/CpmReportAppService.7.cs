@@ -41,9 +41,11 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
             .WhereIf(input.ProjectId != null, p => p.ProjectId == input.ProjectId)
             .Where(p => p.CompleteTime != null && p.CompleteTime >= input.StartDate && p.CompleteTime < input.EndDate);
 
-        // Rows come from the progress list, not from the components, so an order line with
-        // completions but no progress entry never appears in the statement.
-        var progress_dtos = await GetProgressListByCpmComponentStateAsync(input, unit_progectList, unit_list, true);
+        // Rows come from the component rows of the progress list, not from the completions, so an
+        // order line with completions but no progress entry never appears in the statement. The
+        // list's godown entry and drop-barge bill rows repeat the same order lines and are left out.
+        var progress_dtos = (await GetProgressListByCpmComponentStateAsync(input, unit_progectList, unit_list, true))
+            .Where(x => x.RecordObjectType == Enums.RecordObjectType.CpmComponent);
 
         var new_cpmComponentQueryable = cpmComponentQueryable
          .GroupBy(component => new
