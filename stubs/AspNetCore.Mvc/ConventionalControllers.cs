@@ -2,7 +2,9 @@
 using System.ComponentModel;
 using System.Reflection;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Text.Unicode;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -110,7 +112,7 @@ public sealed record ConventionalRoute(string HttpMethod, string Template, Type 
 
 internal static class ConventionalEndpoint
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { Encoder = JavaScriptEncoder.Create(UnicodeRanges.All) };
 
     public static async Task InvokeAsync(HttpContext http, ConventionalRoute route)
     {

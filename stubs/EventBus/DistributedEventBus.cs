@@ -1,5 +1,7 @@
 // Stand-in for Volo.Abp.EventBus (not served here): the distributed bus, without a message broker.
+using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Text.Unicode;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Volo.Abp.Uow;
@@ -26,7 +28,7 @@ public interface IDistributedEventHandler<in TEvent>
 /// </summary>
 internal sealed class LocalDistributedEventBus : IDistributedEventBus
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { Encoder = JavaScriptEncoder.Create(UnicodeRanges.All) };
     private readonly UnitOfWorkManager _unitOfWorkManager;
     private readonly IServiceScopeFactory _scopeFactory;
     private readonly EventHandlerRegistry _registry;
