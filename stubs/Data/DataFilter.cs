@@ -4,7 +4,6 @@ namespace Volo.Abp.Data;
 public interface IDataFilter
 {
     IDisposable Disable<TFilter>() where TFilter : class;
-    IDisposable Enable<TFilter>() where TFilter : class;
     bool IsEnabled<TFilter>() where TFilter : class;
 }
 
@@ -21,7 +20,6 @@ public class DataFilter : IDataFilter
     }
 
     public IDisposable Disable<TFilter>() where TFilter : class => Set<TFilter>(false);
-    public IDisposable Enable<TFilter>() where TFilter : class => Set<TFilter>(true);
     public bool IsEnabled<TFilter>() where TFilter : class => State<TFilter>.Enabled.Value ?? true;
 
     private static IDisposable Set<TFilter>(bool enabled) where TFilter : class

@@ -259,7 +259,7 @@ public class EventHandlerTests : CpmTestBase
         Delivered.Clear();
         await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync(delete));
         Assert.Empty(Delivered);
-        Assert.NotNull(await CallAsync<TRepository, TEntity>(r => r.FindAsync(id)));
+        Assert.NotNull(await CallAsync<TRepository, TEntity>(r => r.GetAsync(id)));
     }
 
     [Fact] // refusals of jobs 15–18
