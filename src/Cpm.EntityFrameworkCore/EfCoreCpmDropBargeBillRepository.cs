@@ -1,17 +1,16 @@
 using System.Linq.Dynamic.Core;
 using Microsoft.EntityFrameworkCore;
-using Volo.Abp.Domain.Repositories.EntityFrameworkCore;
 using Volo.Abp.EntityFrameworkCore;
 using Zalvotia.Ics.Cpm.DropBarges;
 using Zalvotia.Ics.Cpm.Enums;
 using Zalvotia.Ics.Cpm.InventoryManagement;
 using Zalvotia.Ics.Cpm.Orders;
-using Zalvotia.Ics.Cpm.Reports.Day;
 
 namespace Zalvotia.Ics.Cpm.EntityFrameworkCore;
 
+/// <summary>A bill is a component shipped out.</summary>
 public class EfCoreCpmDropBargeBillRepository(IDbContextProvider<CpmDbContext> dbContextProvider)
-    : EfCoreRepository<CpmDbContext, CpmDropBargeBill, Guid>(dbContextProvider), ICpmDropBargeBillRepository
+    : EfCoreCpmStageRecordRepository<CpmDropBargeBill>(dbContextProvider, CpmComponentState.OutgoingTransport), ICpmDropBargeBillRepository
 {
     public async Task<List<(CpmDropBargeBill, CpmOrderDetail, CpmComponent)>> GetDropBargeBillsWithDetailsPaginatedAsync(
         string sorting, int skipCount, int maxResultCount)
@@ -28,33 +27,5 @@ public class EfCoreCpmDropBargeBillRepository(IDbContextProvider<CpmDbContext> d
             : query.OrderBy(string.Join(",", sorting.Split(',').Select(s => "bill." + s.Trim())));
         var rows = await query.Skip(skipCount).Take(maxResultCount).ToListAsync();
         return rows.Select(x => (x.bill, x.detail, x.component)).ToList();
-    }
-
-    /// <summary>Bills recorded in [startDate, endDate); a bill is a component shipped out.</summary>
-    public async Task<List<CpmReportMonthlyDto>> GetStateChangeCountListAsync(DateTime startDate, DateTime endDate,
-        PlanObjectType planObjectType, CpmComponentState? state)
-    {
-        var bills = (await GetQueryableAsync()).Where(x => x.RecordTime >= startDate && x.RecordTime < endDate);
-        return await CpmReportRowQueries.StateChangeRowsAsync(bills, x => new CpmReportMonthlyDto
-        {
-            RecordObjectType = planObjectType,
-            RecordObjectId = x.Id,
-            DetailOrderId = x.DetailOrderId,
-            RecordState = CpmComponentState.OutgoingTransport,
-            OrderCount = 1
-        });
-    }
-
-    public async Task<List<CpmReportProgressDto>> GetProgressCountListAsync(DateTime startDate, DateTime endDate,
-        RecordObjectType recordObjectType)
-    {
-        return await CpmReportRowQueries.ProgressRowsAsync((await GetQueryableAsync()).Where(x => x.RecordTime < endDate),
-            x => x.DetailOrderId, recordObjectType);
-    }
-
-    public async Task<List<CpmReportProgressDto>> GetAllProgressCountListAsync(DateTime startDate, DateTime endDate,
-        RecordObjectType recordObjectType)
-    {
-        return await CpmReportRowQueries.ProgressRowsAsync(await GetQueryableAsync(), x => x.DetailOrderId, recordObjectType);
     }
 }

@@ -8,7 +8,7 @@ using Zalvotia.Ics.Cpm.Reports;
 namespace Zalvotia.Ics.Cpm.DropBarges;
 
 /// <summary>A drop-barge (shipping) bill for one component.</summary>
-public class CpmDropBargeBill : FullAuditedAggregateRoot<Guid>, IMultiTenant
+public class CpmDropBargeBill : FullAuditedAggregateRoot<Guid>, IMultiTenant, ICpmStageRecord
 {
     public Guid? TenantId { get; set; }
     public string Code { get; set; }

@@ -41,7 +41,7 @@ public class CpmComponent : FullAuditedAggregateRoot<Guid>, IMultiTenant
 }
 
 /// <summary>A warehouse entry: a component put into a yard storage.</summary>
-public class CpmGodownEntry : FullAuditedAggregateRoot<Guid>, IMultiTenant
+public class CpmGodownEntry : FullAuditedAggregateRoot<Guid>, IMultiTenant, ICpmStageRecord
 {
     public Guid? TenantId { get; set; }
     public string Code { get; set; }

@@ -4,6 +4,16 @@ using Zalvotia.Ics.Cpm.Reports.Day;
 namespace Zalvotia.Ics.Cpm.Reports;
 
 /// <summary>
+/// A row that records a component reaching a stage (warehoused, shipped) at RecordTime, for its
+/// order line; the reports count these rows.
+/// </summary>
+public interface ICpmStageRecord
+{
+    DateTime RecordTime { get; }
+    Guid DetailOrderId { get; }
+}
+
+/// <summary>
 /// The report rows that the component, drop-barge bill and godown entry repositories each
 /// count over their own rows, with the object type stamped on every row.
 /// </summary>
