@@ -15,7 +15,7 @@ namespace Zalvotia.Ics.Cpm.Tests;
 /// <summary>
 /// Two order lines: A (3 components, 2 m³ each, reported as 1.7) and B (2 components, 4 m³,
 /// reported as 3.4), with stages in March 2026 and one either side of it:
-/// a0 planned 10 Mar and produced 11 Mar; a1 completed 12 Mar and warehoused 13 Mar; a2 completed
+/// a0 planned 10 Mar and produced 11 Mar; a1 completed 12 Mar 15:00 and warehoused 13 Mar; a2 completed
 /// 1 Apr (outside [1 Mar, 1 Apr)); b0 completed 2 Mar and shipped 14 Mar; b1 completed 20 Feb.
 /// </summary>
 public class ReportTests : CpmTestBase
@@ -29,7 +29,7 @@ public class ReportTests : CpmTestBase
         await CreateOrderAsync("B", 2, cubicMeter: 4f);
         var a = await ComponentsAsync("A");
         var b = await ComponentsAsync("B");
-        await CompleteAsync(a[1].Id, March.AddDays(11));
+        await CompleteAsync(a[1].Id, March.AddDays(11).AddHours(15));
         await CompleteAsync(a[2].Id, March.AddMonths(1));
         await CompleteAsync(b[0].Id, March.AddDays(1));
         await CompleteAsync(b[1].Id, March.AddDays(-9));
@@ -110,7 +110,10 @@ public class ReportTests : CpmTestBase
         Assert.Equal(8, progress.Count);
         Assert.Equal(5, progress.Take(4).Sum(x => x.TotelCount));
         Assert.Equal(7, progress.Skip(4).Sum(x => x.TotelCount));
-        Assert.Equal("合计", rows.Last().ProjectName);
+        // Each row counts its whole progress count; the total row sums counts and volumes (A 6 × 1.7, B 6 × 3.4).
+        Assert.Equal(progress.Select(x => x.TotelCount), progress.Select(x => x.NowCompleteCount));
+        Assert.Equal(("合计", 12), (rows.Last().ProjectName, rows.Last().NowCompleteCount));
+        Assert.Equal(30.6f, rows.Last().TotalCubicMeter, 3);
     }
 
     [Fact]
@@ -162,7 +165,7 @@ public class ReportTests : CpmTestBase
         var a = rows.Single(x => x.DetailOrderCode == "A");
         var b = rows.Single(x => x.DetailOrderCode == "B");
         Assert.Equal(28, a.MonthlyCompletedList.Count);
-        Assert.Equal(1, a.MonthlyCompletedList[14]); // 12 Mar
+        Assert.Equal(1, a.MonthlyCompletedList[14]); // 12 Mar 15:00 lands on its day
         Assert.Equal(1, b.MonthlyCompletedList[4]); // 2 Mar; b1 (20 Feb) and a2 (1 Apr) are outside
         Assert.Equal((1, 1), (a.TotalMonthlyCompleted, b.TotalMonthlyCompleted));
         Assert.Equal(5.1f, a.TotalUnitProjectCubicMeter, 3);
@@ -170,8 +173,8 @@ public class ReportTests : CpmTestBase
         // January's statement starts on 26 December of the year before; a completion on the 26th
         // of a month belongs to the next statement.
         var a0 = (await ComponentsAsync("A"))[0].Id;
-        await CompleteAsync(a0, new DateTime(2026, 1, 26));
-        await CompleteAsync((await ComponentsAsync("A"))[2].Id, new DateTime(2025, 12, 27));
+        await CompleteAsync(a0, new DateTime(2026, 1, 26, 10, 0, 0));
+        await CompleteAsync((await ComponentsAsync("A"))[2].Id, new DateTime(2025, 12, 27, 8, 30, 0));
         var january = await ReportAsync(s => s.GetCalculateMonthlyStatement(new CpmReportMonthlyRequestDto { StartDate = new DateTime(2026, 1, 10) }));
         Assert.Equal(31, january.Single().MonthlyCompletedList.Count);
         Assert.Equal((1, 1), (january.Single().MonthlyCompletedList[1], january.Single().TotalMonthlyCompleted));

@@ -53,7 +53,7 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
              component.ProjectId,
              component.UnitProjectId,
              component.OrderDetailId,
-             component.CompleteTime
+             CompleteTime = component.CompleteTime.Value.Date
          })
          .Select(g => new
          {
@@ -106,9 +106,8 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
             {
                 var time = input.StartDate.AddDays(i);
 
-                // SingleOrDefault throws if two grouped rows match one day; grouping by the full
-                // CompleteTime means a day only matches rows whose completion time is exactly
-                // midnight of that day.
+                // Completions are grouped by the day they fall on, so one grouped row at most
+                // matches a day of an order line.
                 var compDto = quantity_dtos.SingleOrDefault(x => x.ProjectId == baseDto.ProjectId &&
                 x.UnitProjectId == baseDto.UnitProjectId &&
                 x.orderDetail?.Id == item.DetailOrderId &&

@@ -483,24 +483,24 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
         entries.AddRange(await GetProgressListByCpmComponentStateAsync(input, projects, unitProjects, false));
         entries.AddRange(await GetProgressListByCpmComponentStateAsync(input, projects, unitProjects, true));
 
-        foreach (var item in entries)
+        foreach (var item in entries.Cast<CpmReportProgressDto>())
         {
-            // In a statement the period count is taken as the whole NowCount, with no subtraction
-            // of earlier periods.
+            // In a statement the period count is the whole count of the progress row, with no
+            // subtraction of earlier periods.
+            item.NowCount = item.TotelCount;
             item.NowCompleteCount = item.NowCount;
             item.LastCount = 0;
             item.TotalCubicMeter = item.NowCount * item.CubicMeter;
         }
 
-        // Subtotals and the grand total sum TotalMonthlyCubicMeter, not the TotalCubicMeter set
-        // just above. They agree only if that property is derived from the same values.
+        // Subtotals and the grand total sum the TotalCubicMeter set just above.
         // totalCubicMeterDtos is not used after it is built.
         var totalCubicMeterDtos = entries.GroupBy(c => new { c.ProjectId, c.UnitProjectId })
             .Select(g => new UnitProjectTotalCubicMeterDto
             {
                 ProjectId = g.Key.ProjectId,
                 UnitProjectId = g.Key.UnitProjectId,
-                Total = g.Sum(x => x.TotalMonthlyCubicMeter)
+                Total = g.Sum(x => x.TotalCubicMeter)
             })
             .ToList();
 
@@ -511,7 +511,7 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
             NewComponentType = "",
             DetailOrderCode = "",
             NowCompleteCount = entries.Sum(x => x.NowCompleteCount),
-            TotalCubicMeter = entries.Sum(x => x.TotalMonthlyCubicMeter),
+            TotalCubicMeter = entries.Sum(x => x.TotalCubicMeter),
         });
 
         return entries;
