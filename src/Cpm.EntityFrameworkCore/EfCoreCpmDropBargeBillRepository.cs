@@ -13,11 +13,11 @@ public class EfCoreCpmDropBargeBillRepository(IDbContextProvider<CpmDbContext> d
     : EfCoreCpmStageRecordRepository<CpmDropBargeBill>(dbContextProvider, CpmComponentState.OutgoingTransport), ICpmDropBargeBillRepository
 {
     public async Task<List<(CpmDropBargeBill, CpmOrderDetail, CpmComponent)>> GetDropBargeBillsWithDetailsPaginatedAsync(
-        string sorting, int skipCount, int maxResultCount)
+        string sorting, int skipCount, int maxResultCount, IQueryable<CpmDropBargeBill> bills = null)
     {
         var dbContext = await GetDbContextAsync();
         // Read without tracking: the list fills display fields on the bills it returns.
-        var query = from bill in dbContext.CpmDropBargeBills.AsNoTracking()
+        var query = from bill in (bills ?? dbContext.CpmDropBargeBills).AsNoTracking()
                     join detail in dbContext.CpmOrderDetails.AsNoTracking() on bill.DetailOrderId equals detail.Id
                     join component in dbContext.CpmComponents.AsNoTracking() on bill.CpmComponentId equals component.Id
                     select new { bill, detail, component };

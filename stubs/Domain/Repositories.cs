@@ -16,6 +16,8 @@ public interface IRepository<TEntity, TKey> where TEntity : class, IEntity<TKey>
 
     /// <exception cref="EntityNotFoundException">No (visible) entity has this id.</exception>
     Task<TEntity> GetAsync(TKey id, bool includeDetails = true);
+    /// <returns>The entity, or null when no (visible) entity has this id.</returns>
+    Task<TEntity> FindAsync(TKey id, bool includeDetails = true);
     Task<List<TEntity>> GetListAsync(bool includeDetails = false);
     Task<List<TEntity>> GetListAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = false);
     Task<IQueryable<TEntity>> GetQueryableAsync();

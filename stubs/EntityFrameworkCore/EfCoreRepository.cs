@@ -28,9 +28,9 @@ public class EfCoreRepository<TDbContext, TEntity, TKey> : IRepository<TEntity, 
     protected async Task<DbSet<TEntity>> GetDbSetAsync() => (await GetDbContextAsync()).Set<TEntity>();
 
     public virtual async Task<TEntity> GetAsync(TKey id, bool includeDetails = true) =>
-        await FindAsync(id) ?? throw new EntityNotFoundException(typeof(TEntity), id);
+        await FindAsync(id, includeDetails) ?? throw new EntityNotFoundException(typeof(TEntity), id);
 
-    protected async Task<TEntity> FindAsync(TKey id) =>
+    public virtual async Task<TEntity> FindAsync(TKey id, bool includeDetails = true) =>
         await (await GetDbSetAsync()).FirstOrDefaultAsync(IdEquals(id));
 
     public virtual async Task<List<TEntity>> GetListAsync(bool includeDetails = false) =>

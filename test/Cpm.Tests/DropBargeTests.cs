@@ -42,6 +42,12 @@ public class DropBargeTests : CpmTestBase
         Assert.Equal(new[] { bill.Id, bill2.Id }, (await Page("RecordTime")).Item2);
         Assert.Equal(new[] { bill.Id }, (await Page("RecordTime desc", 1, 1)).Item2);
         Assert.Equal(bill.Code, (await CallAsync<CpmDropBargeBillAppService, CpmDropBargeBillDto>(s => s.GetAsync(bill.Id))).Code);
+
+        var (other, _) = await CreateOrderAsync("D-2", 1);
+        var bill3 = await BillAsync((await ComponentsAsync("D-2"))[0].Id, T);
+        var filtered = await CallAsync<CpmDropBargeBillAppService, PagedResultDto<CpmDropBargeBillDto>>(s => s.GetListAsync(
+            new CpmDropBargeBillPagedAndSortedResultRequestDto { OrderId = other.Id }));
+        Assert.Equal((1L, bill3.Id), (filtered.TotalCount, Assert.Single(filtered.Items).Id));
     }
 
     [Fact] // job 10

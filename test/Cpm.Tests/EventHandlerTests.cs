@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp;
 using Volo.Abp.Data;
+using Volo.Abp.Domain.Entities.Events;
 using Volo.Abp.Domain.Entities.Events.Distributed;
 using Xunit;
 using Zalvotia.Ics.Cpm.DropBarges;
@@ -93,7 +94,7 @@ public class EventHandlerTests : CpmTestBase
     [Fact] // job 17
     public async Task Record_puts_the_component_on_the_pedestal_and_its_delete_takes_it_back()
     {
-        await CreateOrderAsync("R-1", 1);
+        await CreateOrderAsync("R-1", 2);
         var component = (await ComponentsAsync("R-1"))[0];
 
         var record = await RecordAsync(component.Id);
@@ -114,6 +115,12 @@ public class EventHandlerTests : CpmTestBase
         Assert.Null(pedestal.ComponentId);
         Assert.Equal("", pedestal.ComponentCode);
         Assert.Contains(Delivered.OfType<CpmRecordEto>(), e => e.Id == record.Id && e.IsDeleted);
+
+        // A bed that a newer record gave to another component keeps it when the older record goes.
+        var older = await RecordAsync((await ComponentsAsync("R-1"))[1].Id);
+        await RecordAsync(component.Id);
+        await CallAsync<CpmRecordAppService>(s => s.DeleteAsync(older.Id));
+        Assert.Equal(component.Id, (await PedestalAsync()).ComponentId);
     }
 
     [Fact] // job 18
@@ -152,6 +159,17 @@ public class EventHandlerTests : CpmTestBase
         Assert.IsType<CpmRecordEto>(Delivered[Delivered.IndexOf(counts) - 1]);
         Assert.Equal(new[] { 1, 1, 1 }, counts.SbgjRecord);
         Assert.Equal(new[] { 1, 1, 1 }, counts.AllPlan);
+
+        // A plan or record whose component is gone is still published, without component fields.
+        Delivered.Clear();
+        await CallAsync<Electric.LocalEventHandlers.CpmReportCountLocalEventHandler>(async h =>
+        {
+            await h.HandleEventAsync(new EntityChangedEventData<CpmRecordPlan>(new CpmRecordPlan { CpmComponentId = Guid.NewGuid() }));
+            await h.HandleEventAsync(new EntityChangedEventData<CpmRecord>(new CpmRecord { CpmComponentId = Guid.NewGuid() }));
+        });
+        Assert.Null(Assert.Single(Delivered.OfType<CpmRecordPlanEto>()).ComponentCode);
+        Assert.Null(Assert.Single(Delivered.OfType<CpmRecordEto>()).ComponentCode);
+        Assert.Equal(2, Delivered.OfType<CpmReportCountEto>().Count());
     }
 
     [Fact] // job 20

@@ -2,6 +2,9 @@ using Volo.Abp.Application.Dtos;
 using Volo.Abp.Authorization;
 using Volo.Abp.Domain.Entities;
 using Xunit;
+using Zalvotia.Ics.Cpm.DropBarges;
+using Zalvotia.Ics.Cpm.InventoryManagement;
+using Zalvotia.Ics.Cpm.Materials;
 using Zalvotia.Ics.Cpm.Orders;
 using Zalvotia.Ics.Cpm.Orders.Dtos;
 
@@ -90,12 +93,20 @@ public class OrderTests : CpmTestBase
     }
 }
 
-/// <summary>Permissions:Granted[1] ("Cpm.CpmOrder.Create") replaced: that policy is refused, the others still pass.</summary>
+/// <summary>
+/// Permissions:Granted[1] ("Cpm.CpmOrder.Create") and the list policies of godown entries, component
+/// types, bills, bill details and materials replaced: those are refused, the others still pass.
+/// </summary>
 public class PolicyTests : CpmTestBase
 {
     protected override Dictionary<string, string> Settings
     {
-        get { var s = base.Settings; s["Permissions:Granted:1"] = "none"; return s; }
+        get
+        {
+            var s = base.Settings;
+            foreach (var i in new[] { 1, 20, 28, 32, 36, 40 }) s[$"Permissions:Granted:{i}"] = "none";
+            return s;
+        }
     }
 
     [Fact]
@@ -105,5 +116,16 @@ public class PolicyTests : CpmTestBase
             new CreateCpmOrderDto { ProjectId = ProjectId, UnitProjectId = UnitProjectId, PartProjectId = PartProjectId, Code = "P" })));
         var list = await CallAsync<CpmOrderAppService, PagedResultDto<CpmOrderDto>>(s => s.GetListAsync(new CmpOrderPagedAndSortedResultRequestDto()));
         Assert.Equal(0, list.TotalCount);
+
+        // The unpaged and joined lists ask for the list policy too.
+        foreach (var call in new Func<Task>[]
+                 {
+                     () => CallAsync<CpmGodownEntryAppService>(s => s.GetListAsync(new())),
+                     () => CallAsync<CpmNewComponentTypeAppService>(s => s.GetAllListAsync()),
+                     () => CallAsync<CpmDropBargeBillAppService>(s => s.GetListAsync(new())),
+                     () => CallAsync<CpmDropBargeDetailAppService>(s => s.GetUnSelectRecordListAsync(Guid.NewGuid())),
+                     () => CallAsync<CpmMaterialAppService>(s => s.GetAllListAsync())
+                 })
+            await Assert.ThrowsAsync<AbpAuthorizationException>(call);
     }
 }

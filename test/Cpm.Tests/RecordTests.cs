@@ -43,6 +43,13 @@ public class RecordTests : CpmTestBase
             item.CpmOrderSerialNumber, item.CpmOrderDetailSerialNumber, item.Name, item.PartProjectName));
         Assert.Equal(2, (await CallAsync<CpmRecordPlanAppService, PagedResultDto<CpmRecordPlanDto>>(
             s => s.GetListAsync(new CpmRecordPlanPagedAndSortedResultRequestDto()))).TotalCount);
+
+        // Newest first, or as sorted, one page at a time.
+        foreach (var input in new CpmRecordPlanPagedAndSortedResultRequestDto[] { new() { SkipCount = 1, MaxResultCount = 1 }, new() { Sorting = "CreationTime", MaxResultCount = 1 } })
+        {
+            var page = await CallAsync<CpmRecordPlanAppService, PagedResultDto<CpmRecordPlanDto>>(s => s.GetListAsync(input));
+            Assert.Equal((2L, plan.Id), (page.TotalCount, Assert.Single(page.Items).Id));
+        }
     }
 
     [Fact] // job 4

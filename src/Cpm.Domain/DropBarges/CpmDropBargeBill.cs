@@ -35,11 +35,11 @@ public class CpmDropBargeDetail : FullAuditedAggregateRoot<Guid>, IMultiTenant
 public interface ICpmDropBargeBillRepository : IRepository<CpmDropBargeBill, Guid>, ICpmReportCountRepository
 {
     /// <summary>
-    /// Bills with their order line (DetailOrderId) and component (CpmComponentId), sorted
-    /// (newest first when sorting is empty) and paged.
+    /// Bills (of <paramref name="bills"/> when given) with their order line (DetailOrderId) and
+    /// component (CpmComponentId), sorted (newest first when sorting is empty) and paged.
     /// </summary>
     Task<List<(CpmDropBargeBill, CpmOrderDetail, CpmComponent)>> GetDropBargeBillsWithDetailsPaginatedAsync(
-        string sorting, int skipCount, int maxResultCount);
+        string sorting, int skipCount, int maxResultCount, IQueryable<CpmDropBargeBill> bills = null);
 }
 
 public interface ICpmDropBargeDetailRepository : IRepository<CpmDropBargeDetail, Guid>

@@ -98,16 +98,18 @@ public class CpmDropBargeBillAppService : CrudAppService<CpmDropBargeBill,
     }
     
     /// <summary>
-    /// Listing does not use CreateFilteredQueryAsync, so the ProjectId, UnitProjectId and OrderId
-    /// filters do not apply here; only sorting and paging reach the repository.
+    /// The bills of CreateFilteredQueryAsync (the ProjectId, UnitProjectId and OrderId filters)
+    /// reach the repository with the sorting and paging.
     /// </summary>
     public override async Task<PagedResultDto<CpmDropBargeBillDto>> GetListAsync(CpmDropBargeBillPagedAndSortedResultRequestDto input)
     {
-        var query = await _repository.GetDropBargeBillsWithDetailsPaginatedAsync(input.Sorting, input.SkipCount, input.MaxResultCount);
+        await CheckGetListPolicyAsync();
+        var bills = await CreateFilteredQueryAsync(input);
+        var query = await _repository.GetDropBargeBillsWithDetailsPaginatedAsync(input.Sorting, input.SkipCount, input.MaxResultCount, bills);
         
-        // The total counts every bill in the repository, not the page, so it stays the same
-        // whatever the paging input.
-        var totalCount = await _repository.GetCountAsync();
+        // The total counts every filtered bill, not the page, so it stays the same whatever the
+        // paging input.
+        var totalCount = await AsyncExecuter.CountAsync(bills);
         
         var dto= new List<CpmDropBargeBillDto>();
         foreach (var v in query)

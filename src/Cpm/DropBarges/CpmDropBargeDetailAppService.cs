@@ -83,6 +83,7 @@ namespace Zalvotia.Ics.Cpm.DropBarges
         /// <returns></returns>
         public async Task<ListResultDto<CpmRecordDto>> GetUnSelectRecordListAsync(Guid billId)
         {
+            await CheckGetListPolicyAsync();
             //获取ProjectId和UnitProjectId
             var bill = await _dropBargeBillRepository.GetAsync(billId);
             var detailQuery = await _repository.GetQueryableAsync();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
 using Zalvotia.Ics.Cpm.Enums;
 using Zalvotia.Ics.Cpm.InventoryManagement.Dtos;
@@ -104,17 +105,19 @@ namespace Zalvotia.Ics.Cpm.InventoryManagement
         /// <returns></returns>
         public override async Task<PagedResultDto<CpmGodownEntryDto>> GetListAsync(CpmGodownEntryGetListInput input)
         {
-
+            await CheckGetListPolicyAsync();
             var queryCpmGodownEntry = await CreateFilteredQueryAsync(input);
 
 
 
             // CreateFilteredQueryAsync already applies these same three filters. Applying them
-            // again narrows nothing further.
+            // again narrows nothing further. They are sorted by input.Sorting, newest first when it
+            // is empty; the joins keep this order.
             var godownEntries = queryCpmGodownEntry
                .WhereIf(input.ProjectId.HasValue, x => x.ProjectId == input.ProjectId)
                .WhereIf(input.UnitProjectId.HasValue, x => x.UnitProjectId == input.UnitProjectId)
-               .WhereIf(input.OrderId.HasValue, x => x.OrderId == input.OrderId);
+               .WhereIf(input.OrderId.HasValue, x => x.OrderId == input.OrderId)
+               .OrderBy(input.Sorting.IsNullOrWhiteSpace() ? "CreationTime desc" : input.Sorting);
             var componentQuery = await _cpmComponentRepository.GetQueryableAsync();
             // These are inner joins. A record whose component or order detail row no longer exists
             // drops out of both the count and the page.
@@ -135,8 +138,7 @@ namespace Zalvotia.Ics.Cpm.InventoryManagement
             // example, with SkipCount 20 and MaxResultCount 10, rows 21 to 30 are returned out of
             // count.
             var count = await AsyncExecuter.CountAsync(combinedQuery);
-            // No ordering is applied before Skip/Take, so the row order across pages is left to
-            // the database.
+            // The entries are ordered before Skip/Take, so pages follow one order.
             var list = await AsyncExecuter.ToListAsync(combinedQuery
                .Skip(input.SkipCount)
                .Take(input.MaxResultCount));

@@ -39,10 +39,11 @@ namespace Zalvotia.Ics.Cpm.InventoryManagement
 
         /// <summary>
         /// Returns every component type at once, with no paging, sorting or text and code
-        /// filtering.
+        /// filtering, under the list permission.
         /// </summary>
         public async Task<ListResultDto<CpmNewComponentTypeDto>> GetAllListAsync()
         {
+            await CheckGetListPolicyAsync();
             var result = await _repository.GetListAsync();
             // This uses the same mapping as the paged list, so both calls return items in the same
             // DTO shape.

@@ -66,8 +66,8 @@ namespace Zalvotia.Ics.Cpm.LocalEventHandlers
                 {
                     var pedestal = await _pedestalRepository.GetAsync(input.PedestalId.Value);
                     // GetAsync throws rather than returning null, so a missing bed stops the
-                    // handler here.
-                    if (pedestal != null)
+                    // handler here. A bed that a newer record gave to another component keeps it.
+                    if (pedestal != null && pedestal.ComponentId == com.Id)
                     {
                         pedestal.ComponentId = null;
                         pedestal.ComponentCode = "";

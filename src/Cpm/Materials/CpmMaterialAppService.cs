@@ -50,10 +50,12 @@ public class CpmMaterialAppService : CrudAppService<
     }
 
     /// <summary>
-    /// Returns every material without paging, sorting or the name, code and model filters.
+    /// Returns every material without paging, sorting or the name, code and model filters, under
+    /// the list permission.
     /// </summary>
     public async Task<ListResultDto<CpmMaterialDto>> GetAllListAsync()
     {
+        await CheckGetListPolicyAsync();
         var lookupItems = await _repository.GetListAsync();
         return new ListResultDto<CpmMaterialDto>(
             await MapToGetListOutputDtosAsync(lookupItems)

@@ -3,6 +3,7 @@ using Zalvotia.Ics.ProjectManagement.Projects;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using Volo.Abp.Application.Dtos;
@@ -95,7 +96,9 @@ public class CpmRecordPlanAppService : CrudAppService<
     {
         await CheckGetListPolicyAsync();
 
-        var query = await _repository.GetQueryableAsync();
+        // Sorted by input.Sorting, newest first when it is empty; the joins keep this order.
+        var query = (await _repository.GetQueryableAsync())
+            .OrderBy(input.Sorting.IsNullOrWhiteSpace() ? "CreationTime desc" : input.Sorting);
         // Plans whose order, matching order line or component is missing are dropped by these
         // inner joins, so the list and its count can be smaller than the plan table. The order
         // line is matched on its own Id and OrderId.
@@ -132,11 +135,10 @@ public class CpmRecordPlanAppService : CrudAppService<
                 .Where(x => x.CpmRecordPlan.OrderId == input.OrderId);
         }
 
-        // Count and list run on the same filtered query, so totalCount matches the rows returned.
-        // No paging or sorting is applied here, so every matching row is loaded whatever skip and
-        // take the input asks for.
+        // Count and list run on the same filtered query, so totalCount counts every matching row
+        // and the list holds the page that skip and take ask for.
         var totalCount = await AsyncExecuter.CountAsync(linqQuery);
-        var linqResult = await AsyncExecuter.ToListAsync(linqQuery);
+        var linqResult = await AsyncExecuter.ToListAsync(linqQuery.Skip(input.SkipCount).Take(input.MaxResultCount));
 
         var dtos = new List<CpmRecordPlanDto>();
 

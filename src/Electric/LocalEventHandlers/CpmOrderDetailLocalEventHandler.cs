@@ -123,6 +123,7 @@ namespace Zalvotia.Ics.Electric.LocalEventHandlers
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
 
@@ -144,6 +145,7 @@ namespace Zalvotia.Ics.Electric.LocalEventHandlers
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
         }

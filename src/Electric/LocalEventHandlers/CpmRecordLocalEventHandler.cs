@@ -69,11 +69,11 @@ namespace Zalvotia.Ics.Electric.LocalEventHandlers
                 await _cpmComponentRepository.UpdateAsync(com);
 
                 // Frees the casting bed the record occupied, clearing both its component id and
-                // code.
+                // code, unless a newer record has put another component on it.
                 if (entity.PedestalId!=null)
                 {
                     var ped = await _pedestalRepository.GetAsync(entity.PedestalId.Value);
-                    if (ped!=null)
+                    if (ped!=null && ped.ComponentId == com.Id)
                     {
                         ped.ComponentId = null;
                         ped.ComponentCode = "";

@@ -40,9 +40,9 @@ namespace Zalvotia.Ics.Electric.LocalEventHandlers
         public async Task HandleEventAsync(EntityChangedEventData<CpmRecordPlan> eventData)
         {
             var eto = _objectMapper.Map<CpmRecordPlan, CpmRecordPlanEto>(eventData.Entity);
-            // The null check below lets the plan still publish without component fields when the
-            // lookup returns null.
-            var c = await _cpmComponentRepository.GetAsync(eto.CpmComponentId).ConfigureAwait(false);
+            // FindAsync returns null for a missing component, and the null check below lets the
+            // plan still publish without component fields.
+            var c = await _cpmComponentRepository.FindAsync(eto.CpmComponentId).ConfigureAwait(false);
             // When the component is missing, the code, type, project and unique number stay as the
             // mapper left them.
             if (c != null)
@@ -67,7 +67,7 @@ namespace Zalvotia.Ics.Electric.LocalEventHandlers
         public async Task HandleEventAsync(EntityChangedEventData<CpmRecord> eventData)
         {
             var eto = _objectMapper.Map<CpmRecord, CpmRecordEto>(eventData.Entity);
-            var c = await _cpmComponentRepository.GetAsync(eto.CpmComponentId).ConfigureAwait(false);
+            var c = await _cpmComponentRepository.FindAsync(eto.CpmComponentId).ConfigureAwait(false);
             if (c != null)
             {
                 eto.ComponentCode = c.Code;
