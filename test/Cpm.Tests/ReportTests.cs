@@ -96,24 +96,32 @@ public class ReportTests : CpmTestBase
         Assert.All(lines, x => Assert.Equal(10.2f, x.UnitProjectTotalCubicMeter, 3));
         Assert.Equal(("合计", 4), (total.ProjectName, total.NowCompleteCount));
         Assert.Equal(10.2f, total.TotalCubicMeter, 3);
+
+        // Any other range: the period before ends where this one starts (b1, 20 Feb).
+        var partial = await ReportAsync(s => s.GetProgressListAsync(new() { StartDate = March, EndDate = March.AddDays(19) }));
+        var b = partial.Single(x => x.DetailOrderCode == "B" && x.RecordObjectType == RecordObjectType.CpmComponent);
+        Assert.Equal((1, 1), (b.LastCount, b.NowCompleteCount));
     }
 
     [Fact]
-    public async Task Monthly_statement_list_holds_the_period_rows_then_all_rows_and_a_total()
+    public async Task Monthly_statement_list_holds_each_line_and_source_once_and_a_total()
     {
         await SeedMarchAsync();
 
         var rows = await ReportAsync(s => s.GetMonthlyStatementListAsync(MarchInput));
 
-        // Completed before 1 Apr: A 1 component + 1 entry, B 2 components + 1 bill; in all: A 3 + 1, B 2 + 1.
+        // Completed before 1 Apr: A 1 component + 1 entry, B 2 components + 1 bill; the all-progress
+        // rows of the same lines and sources are not repeated.
         var progress = rows.SkipLast(1).Cast<CpmReportProgressDto>().ToList();
-        Assert.Equal(8, progress.Count);
-        Assert.Equal(5, progress.Take(4).Sum(x => x.TotelCount));
-        Assert.Equal(7, progress.Skip(4).Sum(x => x.TotelCount));
-        // Each row counts its whole progress count; the total row sums counts and volumes (A 6 × 1.7, B 6 × 3.4).
+        Assert.Equal(4, progress.Count);
+        // Each row counts its whole progress count; the total row sums counts and volumes (A 2 × 1.7, B 3 × 3.4).
         Assert.Equal(progress.Select(x => x.TotelCount), progress.Select(x => x.NowCompleteCount));
-        Assert.Equal(("合计", 12), (rows.Last().ProjectName, rows.Last().NowCompleteCount));
-        Assert.Equal(30.6f, rows.Last().TotalCubicMeter, 3);
+        Assert.Equal(("合计", 5), (rows.Last().ProjectName, rows.Last().NowCompleteCount));
+        Assert.Equal(13.6f, rows.Last().TotalCubicMeter, 3);
+
+        // Up to 5 Mar only B's 2 components count; A's 3 components and entry and B's bill come from the all-progress list.
+        var early = await ReportAsync(s => s.GetMonthlyStatementListAsync(new() { StartDate = March, EndDate = March.AddDays(4) }));
+        Assert.Equal((5, 7), (early.Count, early.Last().NowCompleteCount));
     }
 
     [Fact]
@@ -132,14 +140,15 @@ public class ReportTests : CpmTestBase
     }
 
     [Fact]
-    public async Task Report_monthly_lists_every_order_line_with_its_count()
+    public async Task Report_monthly_lists_the_order_lines_planned_or_recorded_in_the_period_with_their_count()
     {
         await SeedMarchAsync();
 
         var rows = await ReportAsync(s => s.ReportMonthlyAsync(MarchInput));
 
-        Assert.Equal(new[] { ("A", 3), ("B", 2) }, rows.Select(x => (x.DetailOrderCode, x.OrderCount)).OrderBy(x => x.DetailOrderCode));
-        Assert.All(rows, x => Assert.Equal("North Approach", x.UnitProjectName));
+        // Only A has a plan and a record in March.
+        Assert.Equal(("A", 3, "North Approach"), (Assert.Single(rows).DetailOrderCode, rows[0].OrderCount, rows[0].UnitProjectName));
+        Assert.Empty(await ReportAsync(s => s.ReportMonthlyAsync(new() { StartDate = March, EndDate = March.AddMonths(1), ProjectId = OrderTests.Project2 })));
     }
 
     [Fact]

@@ -18,8 +18,8 @@ namespace Zalvotia.Ics.Cpm.Reports
     {
         public async Task<List<CpmReportMonthlyDto>> GetCpmMonthlyReport(CpmReportMonthlyRequestDto input, CpmComponentState? cpmComponentState)
         {
-            // Only the year of FirstDate filters entries, so every entry fabricated in that year
-            // is returned whatever the month.
+            // The year and month of FirstDate filter entries, so only entries fabricated in that
+            // month are returned.
             var year = input.FirstDate.Year;
 
             var projects = await this.projectRepository.GetListAsync();
@@ -42,7 +42,7 @@ namespace Zalvotia.Ics.Cpm.Reports
                 join project in projects on cpmEntry.ProjectId equals project.Id
                 join unitProject in unitProjects on cpmEntry.UnitProjectId equals unitProject.Id
                 join partProject in partProjects on cpmEntry.PartProjectId equals partProject.Id
-                where cpmEntry.FabricationDate.Year == year
+                where cpmEntry.FabricationDate.Year == year && cpmEntry.FabricationDate.Month == input.FirstDate.Month
                 select new
                 {
                     ProjectId = project.Id,
@@ -161,7 +161,7 @@ namespace Zalvotia.Ics.Cpm.Reports
                 // For example, columns 1 to 9 holding 2, 0, 3 and then zeros give a ProcessSum of
                 // 5.
                 row.ProcessSum = row.Column1 + row.Column2 + row.Column3 + row.Column4 + row.Column5 + row.Column6 + row.Column7 + row.Column8 + row.Column9;
-                row.AccumulateSum=row.ProcessSum+ row.Column1 + row.Column2 + row.Column3 + row.Column4 + row.Column5 + row.Column6 + row.Column7 + row.Column8 + row.Column9;
+                row.AccumulateSum=row.ProcessSum;
                 row.Remaining= row.Quantity - row.AccumulateSum;
 
                 // This runs a separate query per row. Components of this entry whose code starts
@@ -204,9 +204,9 @@ namespace Zalvotia.Ics.Cpm.Reports
             // Pairs every order of the statement with every progress entry, then keeps only pairs
             // whose DetailOrderId equals the order's detail id. An order with no matching progress
             // is skipped, and two progress entries with the same id process that order twice.
-            cpmOrder.SelectMany(x => dto.ProgressDtos.Select(item => new { CpmOrder = x, Progress = item }))
+            foreach (var item in cpmOrder.SelectMany(x => dto.ProgressDtos.Select(item => new { CpmOrder = x, Progress = item }))
                  .Where(x => x.Progress.DetailOrderId == x.CpmOrder.CpmOrderDetailId)
-                 .ToList().ForEach(item =>
+                 .ToList())
                  {
                      var now = DateTime.Now;
                      var year = now.Year;
@@ -227,7 +227,7 @@ namespace Zalvotia.Ics.Cpm.Reports
                              .OrderBy(x => x.AppointTime).FirstOrDefault();
 
                          //进度
-                         if (cpmorder2.Id == item.CpmOrder.CpmOrderDetailId)
+                         if (cpmorder2?.Id == item.CpmOrder.CpmOrderDetailId)
                          {
                              // Only the detail with the earliest AppointTime for the statement's
                              // project and unit project updates progress.
@@ -257,11 +257,11 @@ namespace Zalvotia.Ics.Cpm.Reports
                                  value = Convert.ToInt32(dregeeKey.TotalCubicMeter + item.CpmOrder.Quantity);
                              }
 
-                             this.dayRepository.UpdateAsync(new Day2
+                             await this.dayRepository.UpdateAsync(new Day2
                              {
                                  Key = key2,
                                  Day9 = value
-                             }).ConfigureAwait(false);
+                             });
 
                              if (dregeeKey != null)
                              {
@@ -275,17 +275,16 @@ namespace Zalvotia.Ics.Cpm.Reports
                      {
                          throw new ArgumentNullException(nameof(dto.LatestProcessingTime));
                      }
-                 });
+                 }
 
            
             // Computed once, so every log write in this pass uses the same month key.
             var today = DateTime.Now;
             var key = $"{today.Year}{today.Month}";
 
-            dto.ProgressDtos.ForEach(item =>
+            foreach (var item in dto.ProgressDtos)
             {
-                cpmOrder.Where(x => x.CpmOrderDetailId == item.DetailOrderId)
-                    .ToList().ForEach(x =>
+                foreach (var order1 in cpmOrder.Where(x => x.CpmOrderDetailId == item.DetailOrderId).ToList())
                     {
                         var cpmOrderDetail = cpmOrderDetails.Where(x => x.Id == item.DetailOrderId)?.FirstOrDefault();
 
@@ -302,14 +301,14 @@ namespace Zalvotia.Ics.Cpm.Reports
                         if (planedCompleteTime)
                         {
                             //日志
-                            this.dayRepository.UpdateAsync(new Day2
+                            await this.dayRepository.UpdateAsync(new Day2
                             {
                                 Key = key,
                                 Day9 = item.TotalQuantity
-                            }).ConfigureAwait(false);
+                            });
                         }
-                    });
-            });
+                    }
+            }
 
         }
 
@@ -372,8 +371,8 @@ namespace Zalvotia.Ics.Cpm.Reports
                     {
                         cpmReportMonthlyStatementDto.DegreeOfProgress.Add(new UnitProjectTotalCubicMeterDto
                         {
-                            ProjectId = (Guid)progress.ProjectId,
-                            UnitProjectId = (Guid)progress.UnitProjectId,
+                            ProjectId = progress.ProjectId.GetValueOrDefault(),
+                            UnitProjectId = progress.UnitProjectId.GetValueOrDefault(),
                             TotalCubicMeter = item.Quantity
                         });
                     }
@@ -451,8 +450,17 @@ namespace Zalvotia.Ics.Cpm.Reports
                             };
 
                         // With autoSave false, the row is saved when ABP's unit of work completes
-                        // rather than here.
-                        await (this.dayRepository).InsertAsync(day2, false);
+                        // rather than here. Once this month's row exists it is updated instead.
+                        if (days == null)
+                        {
+                            await (this.dayRepository).InsertAsync(day2, false);
+                            days = day2;
+                        }
+                        else
+                        {
+                            days.Day9 = value;
+                            await this.dayRepository.UpdateAsync(days, false);
+                        }
 
                         if (dregeeKey == null)
                         {
@@ -476,8 +484,8 @@ namespace Zalvotia.Ics.Cpm.Reports
             
             var dayTask= await this.dayRepository.GetQueryableAsync();
 
-            // Read once before the loop. The insert-or-update choice below uses this snapshot for
-            // every entry.
+            // Read once before the loop. The insert-or-update choice below uses this row, which an
+            // insert replaces, so the month's row is inserted once.
             var day1 = dayTask.Where(x => x.Key == key).FirstOrDefault();
 
             foreach (var item in cpmReportMonthlyStatementDto.ProgressDtos)
@@ -511,6 +519,7 @@ namespace Zalvotia.Ics.Cpm.Reports
                                     if (day1 == null)
                                     {
                                         await this.dayRepository.InsertAsync(days3);
+                                        day1 = days3;
                                     }
                                     else
                                     {
@@ -520,7 +529,8 @@ namespace Zalvotia.Ics.Cpm.Reports
                                             // next progress entry is still checked.
                                             break;
                                         }
-                                        await this.dayRepository.UpdateAsync(days3);
+                                        day1.Day9 = days3.Day9;
+                                        await this.dayRepository.UpdateAsync(day1);
                                     }
                                 }
 

@@ -53,9 +53,10 @@ namespace Zalvotia.Ics.Cpm.Reports
 
             await _recordRepository.AsyncExecuter.ToListAsync(recordQuery);
 
-            // Each order line is joined to its order on OrderId, so a line whose order is missing
-            // produces no row.
+            // Only the order lines collected above are listed. Each is joined to its order on
+            // OrderId, so a line whose order is missing produces no row.
             var _recordQuery = orderDetailQuery
+                .Where(od => orderIds.Contains(od.Id))
                 .Join(orderQuery,
                     od => od.OrderId,
                     o => o.Id,

@@ -33,9 +33,8 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
                                                                                       && (x.InstallationDate.Value.Year == input.Year && x.InstallationDate.Value.Month == input.Month) // the component has been installed in the year and month of the report, this is used for the installationDate
       );
       // The inner join yields one row per installed component, so an order detail with three
-      // components installed this month appears three times, and the detail-level sums below add
-      // its TotalM2 and TotalKg once per such row. Details with no component installed in the
-      // month drop out entirely.
+      // components installed this month appears three times; the detail-level sums below take
+      // each detail once. Details with no component installed in the month drop out entirely.
       var StatementItems = await AsyncExecuter.ToListAsync(cpmOrderDetails.Join(components, x => x.Id, y => y.CpmOrderDetailId,
                     (x, y) => new
                     {
@@ -50,10 +49,10 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
             OrderNumber = x.FirstOrDefault()?.CpmOrderDetail.Order.GenerateOrderCode(),
             PrefabricationCompletedDate = x.FirstOrDefault()?.CpmOrderDetail.Order.PrefabricationCompletedDate,
 
-            TotalM2 = x.Sum(y => y.CpmOrderDetail.TotalM2),
-            TotalKg = x.Sum(y => y.CpmOrderDetail.TotalKg),
+            TotalM2 = x.DistinctBy(y => y.CpmOrderDetail.Id).Sum(y => y.CpmOrderDetail.TotalM2),
+            TotalKg = x.DistinctBy(y => y.CpmOrderDetail.Id).Sum(y => y.CpmOrderDetail.TotalKg),
 
-            TotalM2Production = x.Sum(y => y.CpmOrderDetailTotalProduction),
+            TotalM2Production = x.DistinctBy(y => y.CpmOrderDetail.Id).Sum(y => y.CpmOrderDetailTotalProduction),
 
             TotalM2Interior = x.Sum(y => y.TypeOfInstallation == "Interior" ? y.TotalM2 : 0),
             TotalM2Exterior = x.Sum(y => y.TypeOfInstallation == "Exterior" ? y.TotalM2 : 0),
@@ -70,8 +69,8 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
         // and it covers all projects.
         var cpmOrderDetails = (await _cpmOrderDetailRepository.GetQueryableAsync()).Where(x => x.Order.Deleted == false && x.Order.AuthorizationDate != null && unitProjects.Any(y => y.Id == x.Order.UnitProjectId));
         var components = (await _cpmComponentRepository.GetQueryableAsync()).Where(x => x.InstallationDate != null);
-        // As in the monthly statement, each detail is repeated once per installed component, so
-        // the per-order sums below grow with the number of installed components.
+        // As in the monthly statement, each detail is repeated once per installed component; the
+        // per-order sums below take each detail once.
         var StatementItems = await AsyncExecuter.ToListAsync(cpmOrderDetails.Join(components, x => x.Id, y => y.CpmOrderDetailId,
                     (x, y) => new
                     {
@@ -81,14 +80,14 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
                         CpmOrderDetail = x.CpmOrderDetail,
                         ProductionM2Percentage = Math.Round((decimal)((decimal)(x.CpmOrderDetail.Components.Sum(y => y.TotalM2) / x.CpmOrderDetail.TotalM2)) * 100, 2),
                         ProductionM2Ammount = Math.Round((decimal)x.CpmOrderDetail.Components.Sum(y => y.TotalM2), 2),
-            InstallationM2Percentage = Math.Round((decimal)((decimal)(x.CpmOrderDetail.Components.Sum(y => y.TotalM2) / x.CpmOrderDetail.TotalM2)) * 100, 2),
-            InstallationM2Amount = Math.Round((decimal)x.CpmOrderDetail.Components.Sum(y => y.TotalM2), 2),
+            InstallationM2Percentage = Math.Round((decimal)((decimal)(x.CpmOrderDetail.Components.Where(y => y.InstallationDate != null).Sum(y => y.TotalM2) / x.CpmOrderDetail.TotalM2)) * 100, 2),
+            InstallationM2Amount = Math.Round((decimal)x.CpmOrderDetail.Components.Where(y => y.InstallationDate != null).Sum(y => y.TotalM2), 2),
         }));
 
 
         // Grouping is on the order entity itself, so every detail row of one order lands in the
         // same group.
-        var query = StatementItems.GroupBy(x => x.CpmOrderDetail.Order).Select(items => new
+        var query = StatementItems.DistinctBy(x => x.CpmOrderDetail.Id).GroupBy(x => x.CpmOrderDetail.Order).Select(items => new
         {
             items.Key.CodeReference,
             items.Key.ProviderName,
@@ -103,6 +102,7 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
             InstallationM2Amount = items.Sum(x => x.InstallationM2Amount),
             InstallationM2Percentage = Math.Round((decimal)((items.Sum(x => x.InstallationM2Amount) / items.Sum(x => x.CpmOrderDetail.TotalM2))) * 100, 2),
             TotalKgLoployeed = Math.Round((decimal)((items.Sum(x => x.ProductionM2Ammount) * (decimal)items.Key.OrderWeight) / items.Sum(x => x.CpmOrderDetail.TotalM2)), 2),
+            TotalKgInstalled = Math.Round((decimal)((items.Sum(x => x.InstallationM2Amount) * (decimal)items.Key.OrderWeight) / items.Sum(x => x.CpmOrderDetail.TotalM2)), 2),
         });
         return query.ToList().Select(x => new CpmReportProgressDto()
         {
@@ -119,7 +119,7 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
             InstallationM2Amount = x.InstallationM2Amount,
             InstallationM2Percentage = x.InstallationM2Percentage,
             TotalPrefabricationLoployeed = x.TotalKgLoployeed,
-            TotalInstallationLoployeed = x.TotalKgLoployeed,
+            TotalInstallationLoployeed = x.TotalKgInstalled,
             Status = x.ProductionM2Percentage == 100 ? "Completed" : "On track",
         }).ToList();
     }
@@ -139,84 +139,84 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
             Jan = items.Where(y => y.Order.AuthorizationDate.Value.Month == 1)
                         .Select(y => new
                         {
-                            OderNumber = y.Order.GenerateOrderCode()
+                            OderNumber = y.OrderId
                         })
                         .Distinct()
                         .Count(),
             Feb = items.Where(y => y.Order.AuthorizationDate.Value.Month == 2)
                         .Select(y => new
                         {
-                            OderNumber = y.Order.GenerateOrderCode()
+                            OderNumber = y.OrderId
                         })
                         .Distinct()
                         .Count(),
             Mar = items.Where(y => y.Order.AuthorizationDate.Value.Month == 3)
                         .Select(y => new
                         {
-                            OderNumber = y.Order.GenerateOrderCode()
+                            OderNumber = y.OrderId
                         })
                         .Distinct()
                         .Count(),
             Apr = items.Where(y => y.Order.AuthorizationDate.Value.Month == 4)
                         .Select(y => new
                         {
-                            OderNumber = y.Order.GenerateOrderCode()
+                            OderNumber = y.OrderId
                         })
                         .Distinct()
                         .Count(),
             May = items.Where(y => y.Order.AuthorizationDate.Value.Month == 5)
                         .Select(y => new
                         {
-                            OderNumber = y.Order.GenerateOrderCode()
+                            OderNumber = y.OrderId
                         })
                         .Distinct()
                         .Count(),
             Jun = items.Where(y => y.Order.AuthorizationDate.Value.Month == 6)
                         .Select(y => new
                         {
-                            OderNumber = y.Order.GenerateOrderCode()
+                            OderNumber = y.OrderId
                         })
                         .Distinct()
                         .Count(),
             Jul = items.Where(y => y.Order.AuthorizationDate.Value.Month == 7)
                         .Select(y => new
                         {
-                            OderNumber = y.Order.GenerateOrderCode()
+                            OderNumber = y.OrderId
                         })
                         .Distinct()
                         .Count(),
             Aug = items.Where(y => y.Order.AuthorizationDate.Value.Month == 8)
                         .Select(y => new
                         {
-                            OderNumber = y.Order.GenerateOrderCode()
+                            OderNumber = y.OrderId
                         })
                         .Distinct()
                         .Count(),
             Sep = items.Where(y => y.Order.AuthorizationDate.Value.Month == 9)
                         .Select(y => new
                         {
-                            OderNumber = y.Order.GenerateOrderCode()
+                            OderNumber = y.OrderId
                         })
                         .Distinct()
                         .Count(),
             Oct = items.Where(y => y.Order.AuthorizationDate.Value.Month == 10)
                         .Select(y => new
                         {
-                            OderNumber = y.Order.GenerateOrderCode()
+                            OderNumber = y.OrderId
                         })
                         .Distinct()
                         .Count(),
             Nov = items.Where(y => y.Order.AuthorizationDate.Value.Month == 11)
                         .Select(y => new
                         {
-                            OderNumber = y.Order.GenerateOrderCode()
+                            OderNumber = y.OrderId
                         })
                         .Distinct()
                         .Count(),
             Dec = items.Where(y => y.Order.AuthorizationDate.Value.Month == 12)
                         .Select(y => new
                         {
-                            OderNumber = y.Order.GenerateOrderCode()
+                            OderNumber = y.OrderId
                         })
                         .Distinct()
                         .Count()

@@ -59,15 +59,14 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
         var wTime = today.AddDays(-1.0 * ((int)today.DayOfWeek)); //本周
         var mTime = new DateTime(today.Year, today.Month, 1); //本月
 
-        // The comparison is strict, so a record stamped exactly at midnight of a period start is
-        // not counted in that period.
-        var planDCount = await AsyncExecuter.CountAsync(planQuery.Where(x => x.RecordTime > today));
-        var planWCount = await AsyncExecuter.CountAsync(planQuery.Where(x => x.RecordTime > wTime));
-        var planMCount = await AsyncExecuter.CountAsync(planQuery.Where(x => x.RecordTime > mTime));
+        // A record stamped exactly at midnight of a period start is counted in that period.
+        var planDCount = await AsyncExecuter.CountAsync(planQuery.Where(x => x.RecordTime >= today));
+        var planWCount = await AsyncExecuter.CountAsync(planQuery.Where(x => x.RecordTime >= wTime));
+        var planMCount = await AsyncExecuter.CountAsync(planQuery.Where(x => x.RecordTime >= mTime));
 
-        var recordDCount = await AsyncExecuter.CountAsync(recordQuery.Where(x => x.RecordTime > today));
-        var recordWCount = await AsyncExecuter.CountAsync(recordQuery.Where(x => x.RecordTime > wTime));
-        var recordMCount = await AsyncExecuter.CountAsync(recordQuery.Where(x => x.RecordTime > mTime));
+        var recordDCount = await AsyncExecuter.CountAsync(recordQuery.Where(x => x.RecordTime >= today));
+        var recordWCount = await AsyncExecuter.CountAsync(recordQuery.Where(x => x.RecordTime >= wTime));
+        var recordMCount = await AsyncExecuter.CountAsync(recordQuery.Where(x => x.RecordTime >= mTime));
 
         // Only the Sbgj series is filled. Dgz and Phc are returned empty, and All simply repeats
         // the Sbgj counts.
@@ -378,8 +377,7 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
 
         // A one-day range (EndDate exactly one day after StartDate) is shifted back by one day,
         // and a range of exactly one calendar month is shifted back by one month. Any other range
-        // leaves lastInput.EndDate and StartDate at their defaults, so the "last" query then runs
-        // on default dates.
+        // ends the previous period where this one starts.
         if (input.StartDate.AddDays(1) == input.EndDate)
         {
             lastInput.EndDate = input.EndDate.AddDays(-1);
@@ -387,6 +385,10 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
         else if (input.StartDate.AddMonths(1) == input.EndDate)
         {
             lastInput.EndDate = input.EndDate.AddMonths(-1);
+        }
+        else
+        {
+            lastInput.EndDate = input.StartDate;
         }
 
         // 处理上一个月或上次期间
@@ -470,8 +472,8 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
 
 
     /// <summary>
-    /// Both the range-bound and the all-progress lists are added, so a detail order present in both
-    /// appears twice. Both copies count toward the totals.
+    /// The range-bound list, then the rows of the all-progress list whose detail order and object
+    /// type the range-bound list lacks, so each appears once in the totals.
     /// </summary>
     public async Task<List<CpmReportMonthlyStatementDto>> GetMonthlyStatementListAsync(
         CpmReportMonthlyRequestDto input)
@@ -480,8 +482,10 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
         var unitProjects = await _unitProjectRepository.GetListAsync();
 
         var entries = new List<CpmReportMonthlyStatementDto>();
-        entries.AddRange(await GetProgressListByCpmComponentStateAsync(input, projects, unitProjects, false));
-        entries.AddRange(await GetProgressListByCpmComponentStateAsync(input, projects, unitProjects, true));
+        var rangeEntries = await GetProgressListByCpmComponentStateAsync(input, projects, unitProjects, false);
+        entries.AddRange(rangeEntries);
+        entries.AddRange((await GetProgressListByCpmComponentStateAsync(input, projects, unitProjects, true))
+            .Where(a => !rangeEntries.Any(r => r.DetailOrderId == a.DetailOrderId && r.RecordObjectType == a.RecordObjectType)));
 
         foreach (var item in entries.Cast<CpmReportProgressDto>())
         {
