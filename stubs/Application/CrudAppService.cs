@@ -28,20 +28,16 @@ public abstract class CrudAppService<TEntity, TGetOutputDto, TKey, TGetListInput
     }
 
     /// <summary>
-    /// Filter (CreateFilteredQueryAsync) → count → sort (input.Sorting with
-    /// System.Linq.Dynamic.Core; else newest first by CreationTime when the entity has it, else
-    /// by Id) → page (SkipCount / MaxResultCount) → map.
+    /// Filter (CreateFilteredQueryAsync) → count → sort (ApplySorting) → page (SkipCount /
+    /// MaxResultCount) → map.
     /// </summary>
     public virtual async Task<PagedResultDto<TGetOutputDto>> GetListAsync(TGetListInput input)
     {
         await CheckGetListPolicyAsync();
         var query = await CreateFilteredQueryAsync(input);
         var totalCount = await AsyncExecuter.CountAsync(query);
-        var paged = input as PagedAndSortedResultRequestDto;
-        query = !string.IsNullOrWhiteSpace(paged?.Sorting)
-            ? query.OrderBy(paged.Sorting)
-            : query.OrderBy(typeof(TEntity).GetProperty("CreationTime") != null ? "CreationTime desc" : "Id");
-        if (paged != null) query = query.Skip(paged.SkipCount).Take(paged.MaxResultCount);
+        query = ApplySorting(query, input);
+        if (input is PagedAndSortedResultRequestDto paged) query = query.Skip(paged.SkipCount).Take(paged.MaxResultCount);
         var entities = await AsyncExecuter.ToListAsync(query);
         return new PagedResultDto<TGetOutputDto>(totalCount, await MapToGetListOutputDtosAsync(entities));
     }
@@ -77,6 +73,14 @@ public abstract class CrudAppService<TEntity, TGetOutputDto, TKey, TGetListInput
     protected virtual Task CheckDeletePolicyAsync() => CheckPolicyAsync(DeletePolicyName);
 
     protected virtual Task<IQueryable<TEntity>> CreateFilteredQueryAsync(TGetListInput input) => Repository.GetQueryableAsync();
+
+    /// <summary>input.Sorting (System.Linq.Dynamic.Core); else newest first by CreationTime when the entity has it, else by Id.</summary>
+    protected virtual IQueryable<TEntity> ApplySorting(IQueryable<TEntity> query, TGetListInput input)
+    {
+        var sorting = (input as PagedAndSortedResultRequestDto)?.Sorting;
+        return query.OrderBy(!string.IsNullOrWhiteSpace(sorting) ? sorting
+            : typeof(TEntity).GetProperty("CreationTime") != null ? "CreationTime desc" : "Id");
+    }
 
     protected virtual Task<TGetOutputDto> MapToGetOutputDtoAsync(TEntity entity) =>
         Task.FromResult(ObjectMapper.Map<TEntity, TGetOutputDto>(entity));

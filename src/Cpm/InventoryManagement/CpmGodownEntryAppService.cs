@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
 using Zalvotia.Ics.Cpm.Enums;
 using Zalvotia.Ics.Cpm.InventoryManagement.Dtos;
@@ -113,11 +112,10 @@ namespace Zalvotia.Ics.Cpm.InventoryManagement
             // CreateFilteredQueryAsync already applies these same three filters. Applying them
             // again narrows nothing further. They are sorted by input.Sorting, newest first when it
             // is empty; the joins keep this order.
-            var godownEntries = queryCpmGodownEntry
+            var godownEntries = ApplySorting(queryCpmGodownEntry
                .WhereIf(input.ProjectId.HasValue, x => x.ProjectId == input.ProjectId)
                .WhereIf(input.UnitProjectId.HasValue, x => x.UnitProjectId == input.UnitProjectId)
-               .WhereIf(input.OrderId.HasValue, x => x.OrderId == input.OrderId)
-               .OrderBy(input.Sorting.IsNullOrWhiteSpace() ? "CreationTime desc" : input.Sorting);
+               .WhereIf(input.OrderId.HasValue, x => x.OrderId == input.OrderId), input);
             var componentQuery = await _cpmComponentRepository.GetQueryableAsync();
             // These are inner joins. A record whose component or order detail row no longer exists
             // drops out of both the count and the page.

@@ -3,7 +3,6 @@ using Zalvotia.Ics.ProjectManagement.Projects;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using Volo.Abp.Application.Dtos;
@@ -97,8 +96,7 @@ public class CpmRecordPlanAppService : CrudAppService<
         await CheckGetListPolicyAsync();
 
         // Sorted by input.Sorting, newest first when it is empty; the joins keep this order.
-        var query = (await _repository.GetQueryableAsync())
-            .OrderBy(input.Sorting.IsNullOrWhiteSpace() ? "CreationTime desc" : input.Sorting);
+        var query = ApplySorting(await _repository.GetQueryableAsync(), input);
         // Plans whose order, matching order line or component is missing are dropped by these
         // inner joins, so the list and its count can be smaller than the plan table. The order
         // line is matched on its own Id and OrderId.
