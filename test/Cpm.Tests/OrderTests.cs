@@ -30,9 +30,9 @@ public class OrderTests : CpmTestBase
         Assert.Equal(("Harbour Bridge", "North Approach", "Deck Segments"), (order.ProjectName, order.UnitProjectName, order.PartProjectName));
         Assert.Equal(("ORD-B-1", "Deck Segments"), ((await Orders(s => s.GetAsync(order.Id))) is var g ? (g.Code, g.PartProjectName) : default));
 
-        var byCode = await Orders(s => s.GetListAsync(new CmpOrderPagedAndSortedResultRequestDto { Code = "B-" }));
+        var byCode = await Orders(s => s.GetListAsync(new CpmOrderPagedAndSortedResultRequestDto { Code = "B-" }));
         Assert.Equal((1L, order.Id, "Harbour Bridge"), (byCode.TotalCount, byCode.Items[0].Id, byCode.Items[0].ProjectName));
-        Assert.Equal(other.Id, Assert.Single((await Orders(s => s.GetListAsync(new CmpOrderPagedAndSortedResultRequestDto { PartProjectId = OtherPartProjectId }))).Items).Id);
+        Assert.Equal(other.Id, Assert.Single((await Orders(s => s.GetListAsync(new CpmOrderPagedAndSortedResultRequestDto { PartProjectId = OtherPartProjectId }))).Items).Id);
 
         // GetAll lists order by ProjectId: project 1 first although created second.
         Assert.Equal(new[] { order.Id, other.Id }, (await Orders(s => s.GetAllListAsync(null))).Items.Select(x => x.Id));
@@ -53,7 +53,7 @@ public class OrderTests : CpmTestBase
         foreach (var code in new[] { "O-2", "O-1", "O-3" }) await OrderAsync(code, ProjectId, PartProjectId);
         async Task<(long, string)> Page(string sorting, int skip = 0, int max = 10)
         {
-            var r = await Orders(s => s.GetListAsync(new CmpOrderPagedAndSortedResultRequestDto { Sorting = sorting, SkipCount = skip, MaxResultCount = max }));
+            var r = await Orders(s => s.GetListAsync(new CpmOrderPagedAndSortedResultRequestDto { Sorting = sorting, SkipCount = skip, MaxResultCount = max }));
             return (r.TotalCount, string.Join(",", r.Items.Select(x => x.Code)));
         }
         Assert.Equal((3L, "O-3,O-1,O-2"), await Page(null));
@@ -82,7 +82,7 @@ public class OrderTests : CpmTestBase
         var all = (await Details(s => s.GetAllListAsync(order.Id))).Items;
         Assert.Equal(new[] { "C-1", "C-2" }, all.Select(x => x.Code));
         Assert.All(all, x => Assert.Equal("ORD-C-1", x.OrderCode));
-        var page = await Details(s => s.GetListAsync(new CmpOrderDetailPagedAndSortedResultRequestDto { OrderId = order2.Id }));
+        var page = await Details(s => s.GetListAsync(new CpmOrderDetailPagedAndSortedResultRequestDto { OrderId = order2.Id }));
         Assert.Equal((1L, d3.Id, "ORD-2"), (page.TotalCount, page.Items[0].Id, page.Items[0].OrderCode));
         Assert.Equal(new[] { "C-1", "C-2" }, (await Details(s => s.GetCodeListAsync(ProjectId, UnitProjectId))).Order());
 
@@ -114,7 +114,7 @@ public class PolicyTests : CpmTestBase
     {
         await Assert.ThrowsAsync<AbpAuthorizationException>(() => CallAsync<CpmOrderAppService>(s => s.CreateAsync(
             new CreateCpmOrderDto { ProjectId = ProjectId, UnitProjectId = UnitProjectId, PartProjectId = PartProjectId, Code = "P" })));
-        var list = await CallAsync<CpmOrderAppService, PagedResultDto<CpmOrderDto>>(s => s.GetListAsync(new CmpOrderPagedAndSortedResultRequestDto()));
+        var list = await CallAsync<CpmOrderAppService, PagedResultDto<CpmOrderDto>>(s => s.GetListAsync(new CpmOrderPagedAndSortedResultRequestDto()));
         Assert.Equal(0, list.TotalCount);
 
         // The unpaged and joined lists ask for the list policy too.

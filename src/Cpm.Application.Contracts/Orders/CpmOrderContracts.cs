@@ -39,7 +39,7 @@ namespace Zalvotia.Ics.Cpm.Orders.Dtos
     {
     }
 
-    public class CmpOrderPagedAndSortedResultRequestDto : PagedAndSortedResultRequestDto
+    public class CpmOrderPagedAndSortedResultRequestDto : PagedAndSortedResultRequestDto
     {
         public Guid? ProjectId { get; set; }
         public Guid? UnitProjectId { get; set; }
@@ -79,7 +79,7 @@ namespace Zalvotia.Ics.Cpm.Orders.Dtos
     {
     }
 
-    public class CmpOrderDetailPagedAndSortedResultRequestDto : PagedAndSortedResultRequestDto
+    public class CpmOrderDetailPagedAndSortedResultRequestDto : PagedAndSortedResultRequestDto
     {
         public Guid? OrderId { get; set; }
     }

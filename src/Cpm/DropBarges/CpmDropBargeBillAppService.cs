@@ -59,18 +59,18 @@ public class CpmDropBargeBillAppService : CrudAppService<CpmDropBargeBill,
     /// </summary>
     public override async Task<CpmDropBargeBillDto> CreateAsync(CreateCpmDropBargeBillDto input)
     {
-        var infoComponents = await _cpmComponentRepository.GetAsync(input.CpmComponentId);
-        infoComponents.CpmComponentState = CpmComponentState.OutgoingTransport;
-        infoComponents.DropBargesTime = input.RecordTime;
-        await _cpmComponentRepository.UpdateAsync(infoComponents);
+        var component = await _cpmComponentRepository.GetAsync(input.CpmComponentId);
+        component.CpmComponentState = CpmComponentState.OutgoingTransport;
+        component.DropBargesTime = input.RecordTime;
+        await _cpmComponentRepository.UpdateAsync(component);
         // Project, sub-project and order links are taken from the component and overwrite whatever
         // the caller sent.
-        input.ProjectId= infoComponents.ProjectId;
-        input.UnitProjectId = infoComponents.UnitProjectId;
+        input.ProjectId= component.ProjectId;
+        input.UnitProjectId = component.UnitProjectId;
         // The code is generated from the current tenant name with 4 as the second argument.
         input.Code = UniqueData.Gener(CurrentTenant.Name, 4);
-        input.OrderId = infoComponents.OrderId;
-        input.DetailOrderId = infoComponents.OrderDetailId;
+        input.OrderId = component.OrderId;
+        input.DetailOrderId = component.OrderDetailId;
         return await base.CreateAsync(input);
     }
 

@@ -89,7 +89,7 @@ namespace Zalvotia.Ics.Cpm.DropBarges
             var detailQuery = await _repository.GetQueryableAsync();
             // Only records in the same project and unit project as the bill are offered, so a
             // record is always matched to a bill of its own contract.
-            var x = (await _recordRepository.GetQueryableAsync())
+            var query = (await _recordRepository.GetQueryableAsync())
                 //单个工程下的
                 .Where(R => R.ProjectId == bill.ProjectId)
                 //单个合同下的
@@ -99,7 +99,7 @@ namespace Zalvotia.Ics.Cpm.DropBarges
             // Runs as one database query: the "not yet selected" test becomes a subquery over
             // every detail line in any bill, so a record already used on another bill is also
             // excluded.
-            var recordList = await _repository.AsyncExecuter.ToListAsync(x);
+            var recordList = await _repository.AsyncExecuter.ToListAsync(query);
 
             return new ListResultDto<CpmRecordDto>(ObjectMapper.Map<List<CpmRecord>, List<CpmRecordDto>>(recordList));
         }

@@ -50,10 +50,10 @@ public class CpmDropBargeBillLocalEventHandler : ILocalEventHandler<EntityCreate
 
             // StorageId comes from the component's warehouse entry, so it stays unset for
             // components never warehoused.
-            var godowmEntry = await _cpmGodownEntryRepository.GetByCpmComponentIdAsync(component.Id);
-            if (godowmEntry != null)
+            var godownEntry = await _cpmGodownEntryRepository.GetByCpmComponentIdAsync(component.Id);
+            if (godownEntry != null)
             {
-                eto.StorageId = godowmEntry.PrefabricationYardStorageId;
+                eto.StorageId = godownEntry.PrefabricationYardStorageId;
             }
         }
 

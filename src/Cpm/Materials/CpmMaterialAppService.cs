@@ -56,9 +56,9 @@ public class CpmMaterialAppService : CrudAppService<
     public async Task<ListResultDto<CpmMaterialDto>> GetAllListAsync()
     {
         await CheckGetListPolicyAsync();
-        var lookupItems = await _repository.GetListAsync();
+        var materials = await _repository.GetListAsync();
         return new ListResultDto<CpmMaterialDto>(
-            await MapToGetListOutputDtosAsync(lookupItems)
+            await MapToGetListOutputDtosAsync(materials)
         );
     }
 }

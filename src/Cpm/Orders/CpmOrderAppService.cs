@@ -16,7 +16,7 @@ public class CpmOrderAppService :
         CpmOrder, //The CpmOrder entity
         CpmOrderDto, //Used to show CpmOrders
         Guid, //Primary key of the CpmOrder entity
-        CmpOrderPagedAndSortedResultRequestDto, //Used for paging/sorting
+        CpmOrderPagedAndSortedResultRequestDto, //Used for paging/sorting
         CreateCpmOrderDto, //Used to create a CpmOrder
         UpdateCpmOrderDto>, ICpmOrderAppService //Used to update a CpmOrder
 {
@@ -72,7 +72,7 @@ public class CpmOrderAppService :
     /// Each filter applies only when its value is given. With all of them null or blank, the base
     /// query comes back unchanged. Code is matched as a substring, not an exact value.
     /// </summary>
-    protected override async Task<IQueryable<CpmOrder>> CreateFilteredQueryAsync(CmpOrderPagedAndSortedResultRequestDto input)
+    protected override async Task<IQueryable<CpmOrder>> CreateFilteredQueryAsync(CpmOrderPagedAndSortedResultRequestDto input)
     {
         return (await base.CreateFilteredQueryAsync(input))
             .WhereIf(input.ProjectId.HasValue, x => x.ProjectId == input.ProjectId)

@@ -19,7 +19,7 @@ namespace Zalvotia.Ics.Cpm.Orders
         CpmOrderDetail,
         CpmOrderDetailDto,
         Guid,
-        CmpOrderDetailPagedAndSortedResultRequestDto,
+        CpmOrderDetailPagedAndSortedResultRequestDto,
         CreateCpmOrderDetailDto,
         UpdateCpmOrderDetailDto>
         , ICpmOrderDetailAppService
@@ -56,7 +56,7 @@ namespace Zalvotia.Ics.Cpm.Orders
             return result;
         }
 
-        protected override async Task<IQueryable<CpmOrderDetail>> CreateFilteredQueryAsync(CmpOrderDetailPagedAndSortedResultRequestDto input)
+        protected override async Task<IQueryable<CpmOrderDetail>> CreateFilteredQueryAsync(CpmOrderDetailPagedAndSortedResultRequestDto input)
         {
             // A null OrderId leaves the base query unfiltered and returns items of every order.
             return (await base.CreateFilteredQueryAsync(input))

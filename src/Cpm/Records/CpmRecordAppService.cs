@@ -78,8 +78,8 @@ public class CpmRecordAppService : CrudAppService<CpmRecord, CpmRecordDto, Guid,
 
         var queryable = await _repository.GetQueryableAsync();
         var query = queryable.Where(x => x.ProjectId == projectId && x.UnitProjectId == unitProjectId);
-        var fundSubscriptions = await AsyncExecuter.ToListAsync(query);
-        return new ListResultDto<CpmRecordDto>(await MapToGetListOutputDtosAsync(fundSubscriptions));
+        var records = await AsyncExecuter.ToListAsync(query);
+        return new ListResultDto<CpmRecordDto>(await MapToGetListOutputDtosAsync(records));
     }
     public override async Task<PagedResultDto<CpmRecordDto>> GetListAsync(CpmRecordPagedAndSortedResultRequestDto input)
     {

@@ -32,8 +32,8 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
         // fall into the next statement.
         input.EndDate = new DateTime(sd.Year, sd.Month, 26);
 
-        var unit_progectList = await _projectInfoRepository.GetListAsync();
-        var unit_list = await _unitProjectRepository.GetListAsync();
+        var projects = await _projectInfoRepository.GetListAsync();
+        var unitProjects = await _unitProjectRepository.GetListAsync();
 
         var orderDetailListQueryable = await _orderDetailRepository.GetQueryableAsync();
         var subComponentListQueryable = await _cpmComponentRepository.GetQueryableAsync();
@@ -44,7 +44,7 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
         // Rows come from the component rows of the progress list, not from the completions, so an
         // order line with completions but no progress entry never appears in the statement. The
         // list's godown entry and drop-barge bill rows repeat the same order lines and are left out.
-        var progress_dtos = (await GetProgressListByCpmComponentStateAsync(input, unit_progectList, unit_list, true))
+        var progress_dtos = (await GetProgressListByCpmComponentStateAsync(input, projects, unitProjects, true))
             .Where(x => x.RecordObjectType == Enums.RecordObjectType.CpmComponent);
 
         var new_cpmComponentQueryable = cpmComponentQueryable

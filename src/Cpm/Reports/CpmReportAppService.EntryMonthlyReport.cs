@@ -221,7 +221,7 @@ namespace Zalvotia.Ics.Cpm.Reports
                      // pair matched, nothing runs and nothing is thrown.
                      if (time != DateTime.MinValue)
                      {
-                         var dregeeKey = dto.DegreeOfProgress.Where(x => x.ProjectId == dto.ProjectId && x.UnitProjectId == dto.UnitProjectId)?.FirstOrDefault();
+                         var degreeKey = dto.DegreeOfProgress.Where(x => x.ProjectId == dto.ProjectId && x.UnitProjectId == dto.UnitProjectId)?.FirstOrDefault();
 
                          var cpmorder2 = cpmOrderDetails.Where(x => x.ProjectId == dto.ProjectId && x.UnitProjectId == dto.UnitProjectId && x.AppointTime != null)
                              .OrderBy(x => x.AppointTime).FirstOrDefault();
@@ -232,7 +232,7 @@ namespace Zalvotia.Ics.Cpm.Reports
                              // Only the detail with the earliest AppointTime for the statement's
                              // project and unit project updates progress.
                              var value = 0;
-                             if (dregeeKey == null)
+                             if (degreeKey == null)
                              {
                                  dto.DegreeOfProgress.Add(new UnitProjectTotalCubicMeterDto
                                  {
@@ -243,10 +243,10 @@ namespace Zalvotia.Ics.Cpm.Reports
                              }
                              else
                              {
-                                 dregeeKey.TotalCubicMeter = item.Progress.TotalQuantity;
+                                 degreeKey.TotalCubicMeter = item.Progress.TotalQuantity;
                              }
                              //保证进度没有超过百分之百
-                             if (dregeeKey == null || dregeeKey.TotalCubicMeter + item.CpmOrder.Quantity > 100)
+                             if (degreeKey == null || degreeKey.TotalCubicMeter + item.CpmOrder.Quantity > 100)
                              {
                                  value = 100;
                              }
@@ -254,7 +254,7 @@ namespace Zalvotia.Ics.Cpm.Reports
                              {
                                  // Convert.ToInt32 rounds half to even, so 94.5 becomes 94 and
                                  // 95.5 becomes 96.
-                                 value = Convert.ToInt32(dregeeKey.TotalCubicMeter + item.CpmOrder.Quantity);
+                                 value = Convert.ToInt32(degreeKey.TotalCubicMeter + item.CpmOrder.Quantity);
                              }
 
                              await this.dayRepository.UpdateAsync(new Day2
@@ -263,11 +263,11 @@ namespace Zalvotia.Ics.Cpm.Reports
                                  Day9 = value
                              });
 
-                             if (dregeeKey != null)
+                             if (degreeKey != null)
                              {
                                  // The total was first overwritten with TotalQuantity, so it ends
                                  // at TotalQuantity + order Quantity. For example, 80 + 15 = 95.
-                                 dregeeKey.TotalCubicMeter += item.CpmOrder.Quantity;
+                                 degreeKey.TotalCubicMeter += item.CpmOrder.Quantity;
                              }
                          }
                      }
@@ -391,7 +391,7 @@ namespace Zalvotia.Ics.Cpm.Reports
                     var key2 = $"{year}{month}";
                     if (time != DateTime.MinValue)
                     {
-                        var dregeeKey = cpmReportMonthlyStatementDto.DegreeOfProgress.Where(x => x.ProjectId == cpmReportMonthlyStatementDto.ProjectId && x.UnitProjectId == cpmReportMonthlyStatementDto.UnitProjectId)?.FirstOrDefault();
+                        var degreeKey = cpmReportMonthlyStatementDto.DegreeOfProgress.Where(x => x.ProjectId == cpmReportMonthlyStatementDto.ProjectId && x.UnitProjectId == cpmReportMonthlyStatementDto.UnitProjectId)?.FirstOrDefault();
 
                         // In LINQ to Objects a null AppointTime sorts before any date, so such an
                         // order is picked first.
@@ -403,7 +403,7 @@ namespace Zalvotia.Ics.Cpm.Reports
                         {
 
                             var value = 0;
-                            if (dregeeKey == null)
+                            if (degreeKey == null)
                             {
                                 cpmReportMonthlyStatementDto.DegreeOfProgress.Add(new UnitProjectTotalCubicMeterDto
                                 {
@@ -414,16 +414,16 @@ namespace Zalvotia.Ics.Cpm.Reports
                             }
                             else
                             {
-                                dregeeKey.TotalCubicMeter = item.TotalQuantity;
+                                degreeKey.TotalCubicMeter = item.TotalQuantity;
                             }
                             //保证进度没有超过百分之百
-                            if (dregeeKey == null || dregeeKey.TotalCubicMeter + 9 > 100)
+                            if (degreeKey == null || degreeKey.TotalCubicMeter + 9 > 100)
                             {
                                 value = 100;
                             }
                             else
                             {
-                                value = Convert.ToInt32(dregeeKey.TotalCubicMeter + 9);
+                                value = Convert.ToInt32(degreeKey.TotalCubicMeter + 9);
                             }
 
                             
@@ -462,7 +462,7 @@ namespace Zalvotia.Ics.Cpm.Reports
                             await this.dayRepository.UpdateAsync(days, false);
                         }
 
-                        if (dregeeKey == null)
+                        if (degreeKey == null)
                         {
 
                         }
@@ -471,7 +471,7 @@ namespace Zalvotia.Ics.Cpm.Reports
                             // After the insert, the running total grows by this entry's
                             // TotalQuantity. Later entries of the same project and unit start from
                             // that larger total.
-                            dregeeKey.TotalCubicMeter += item.TotalQuantity;
+                            degreeKey.TotalCubicMeter += item.TotalQuantity;
                         }
                     }
                     }

@@ -25,20 +25,20 @@ namespace Zalvotia.Ics.Cpm.Reports
 
         public async Task<List<CpmReportProgressDto>> GenerateProgressStatement(CpmReportMonthlyRequestDto input, bool isAll, List<ProjectInfo> projects, List<UnitProject> unitProjects)
         {
-            var detailQ = await _orderDetailRepository.GetQueryableAsync();
-            var q = await _cpmComponentRepository.GetQueryableAsync();
+            var detailQuery = await _orderDetailRepository.GetQueryableAsync();
+            var componentQuery = await _cpmComponentRepository.GetQueryableAsync();
 
             // Filters and groups run in the database, so the result holds one row per distinct
             // project, sub-project and order line, with the component count for that group.
-            var s = q
+            var query = componentQuery
                 .WhereIf(input.ProjectId != null, p => p.ProjectId == input.ProjectId)
                 .Where(component => isAll ? true : component.CompleteTime != null && component.CompleteTime < input.EndDate)
                 .GroupBy(component => new { component.ProjectId,component.UnitProjectId, component.OrderDetailId })
                 .Select(g => new { count = g.Count(), g.Key.ProjectId, g.Key.UnitProjectId, g.Key.OrderDetailId })
-                .GroupJoin(detailQ,c=>c.OrderDetailId, orderDetail=> orderDetail.Id, (c,co)=> new {c,co})
+                .GroupJoin(detailQuery,c=>c.OrderDetailId, orderDetail=> orderDetail.Id, (c,co)=> new {c,co})
                 .SelectMany(h => h.co.DefaultIfEmpty(), (h, orderDetail) => new { orderDetail, h.c.ProjectId, h.c.UnitProjectId, h.c.count });
 
-            var list = await AsyncExecuter.ToListAsync(s);
+            var list = await AsyncExecuter.ToListAsync(query);
 
             var result = new List<CpmReportProgressDto>();
             foreach (var item in list)

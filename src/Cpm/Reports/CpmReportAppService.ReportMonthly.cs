@@ -55,7 +55,7 @@ namespace Zalvotia.Ics.Cpm.Reports
 
             // Only the order lines collected above are listed. Each is joined to its order on
             // OrderId, so a line whose order is missing produces no row.
-            var _recordQuery = orderDetailQuery
+            var orderLineQuery = orderDetailQuery
                 .Where(od => orderIds.Contains(od.Id))
                 .Join(orderQuery,
                     od => od.OrderId,
@@ -84,7 +84,7 @@ namespace Zalvotia.Ics.Cpm.Reports
                     OrderCount = x.OrderCount
                 });
             
-            var data = await _recordRepository.AsyncExecuter.ToListAsync(_recordQuery);
+            var data = await _recordRepository.AsyncExecuter.ToListAsync(orderLineQuery);
             var projectInfos = await _projectInfoRepository.GetListAsync();
             var unitProjects = await _unitProjectRepository.GetListAsync();
             var partProjects = await _partProjectRepository.GetListAsync();

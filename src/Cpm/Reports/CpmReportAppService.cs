@@ -107,14 +107,14 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
         var dropBargeBillResult = await _cpmDropBargeBillRepository.GetStateChangeCountListAsync(input.StartDate,
             input.EndDate, PlanObjectType.DropBargeBill, cpmComponentState);
 
-        var godownEntryhResult = await _cpmGodownEntryRepository.GetStateChangeCountListAsync(input.StartDate,
+        var godownEntryResult = await _cpmGodownEntryRepository.GetStateChangeCountListAsync(input.StartDate,
             input.EndDate, PlanObjectType.GodownEntry, cpmComponentState);
 
         var list = new List<CpmReportMonthlyDto>();
 
         list.AddRange(componentResult);
         list.AddRange(dropBargeBillResult);
-        list.AddRange(godownEntryhResult);
+        list.AddRange(godownEntryResult);
 
         var result = new List<CpmReportMonthlyDto>();
 
@@ -289,7 +289,7 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
             : await _cpmDropBargeBillRepository.GetProgressCountListAsync(input.StartDate, input.EndDate,
                 RecordObjectType.DropBargeBill);
 
-        var godownEntryhResult = isAll
+        var godownEntryResult = isAll
             ? await _cpmGodownEntryRepository.GetAllProgressCountListAsync(input.StartDate, input.EndDate,
                 RecordObjectType.GodownEntry)
             : await _cpmGodownEntryRepository.GetProgressCountListAsync(input.StartDate, input.EndDate,
@@ -299,7 +299,7 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
 
         list.AddRange(componentResult);
         list.AddRange(dropBargeBillResult);
-        list.AddRange(godownEntryhResult);
+        list.AddRange(godownEntryResult);
 
         var result = new List<CpmReportProgressDto>();
 

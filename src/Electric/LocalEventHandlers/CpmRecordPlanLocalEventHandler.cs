@@ -58,16 +58,16 @@ public class CpmRecordPlanLocalEventHandler : ILocalEventHandler<EntityChangedEv
             await _cpmComponentRepository.UpdateAsync(com);
         }
 
-        var c = _objectMapper.Map<CpmRecordPlan, CpmRecordPlanEto>(eventData.Entity);
+        var eto = _objectMapper.Map<CpmRecordPlan, CpmRecordPlanEto>(eventData.Entity);
 
         if (com != null)
         {
-            c.NewComponentType = com.NewComponentType;   
-            c.ComponentCode = com.Code;
-            c.ProjectInCodeNo = com.ProjectInCodeNo;
-            c.UniqueNo = com.UniqueNo;
+            eto.NewComponentType = com.NewComponentType;   
+            eto.ComponentCode = com.Code;
+            eto.ProjectInCodeNo = com.ProjectInCodeNo;
+            eto.UniqueNo = com.UniqueNo;
         }
         // Published after enrichment with the component's type, code and numbers.
-        await _eventbus.PublishAsync(c, true, true);
+        await _eventbus.PublishAsync(eto, true, true);
     }
 }

@@ -57,7 +57,7 @@ namespace Zalvotia.Ics.Electric.LocalEventHandlers
 
             // Counts are refreshed only after the plan itself is published, so the count event
             // always follows the plan event.
-            await DoAsync(eventData.Entity.TenantId).ConfigureAwait(false);
+            await PublishCountsAsync(eventData.Entity.TenantId).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace Zalvotia.Ics.Electric.LocalEventHandlers
 
             await _eventbus.PublishAsync(eto).ConfigureAwait(false);
 
-          await  DoAsync(eventData.Entity.TenantId).ConfigureAwait(false);
+          await  PublishCountsAsync(eventData.Entity.TenantId).ConfigureAwait(false);
         }
 
 
@@ -84,20 +84,20 @@ namespace Zalvotia.Ics.Electric.LocalEventHandlers
         /// The counts come from GetCountAsync with no tenant argument; the tenant id of the changed
         /// entity is only stamped onto the published event.
         /// </summary>
-        private async Task DoAsync(Guid? tenantId)
+        private async Task PublishCountsAsync(Guid? tenantId)
         {
-            var cm = await _service.GetCountAsync().ConfigureAwait(false);
+            var counts = await _service.GetCountAsync().ConfigureAwait(false);
             var eto = new CpmReportCountEto()
             {
                 TenantId = tenantId,
-                SbgjPlan =cm.SbgjPlan,
-                SbgjRecord = cm.SbgjRecord,
-                DgzPlan = cm.DgzPlan,
-                DgzRecord = cm.DgzRecord,
-                PhcPlan = cm.PhcPlan,
-                PhcRecord = cm.PhcRecord,
-                AllPlan = cm.AllPlan,
-                AllRecord = cm.AllRecord,
+                SbgjPlan =counts.SbgjPlan,
+                SbgjRecord = counts.SbgjRecord,
+                DgzPlan = counts.DgzPlan,
+                DgzRecord = counts.DgzRecord,
+                PhcPlan = counts.PhcPlan,
+                PhcRecord = counts.PhcRecord,
+                AllPlan = counts.AllPlan,
+                AllRecord = counts.AllRecord,
             };
 
             await _eventbus.PublishAsync(eto).ConfigureAwait(false);

@@ -14,11 +14,11 @@ namespace Zalvotia.Ics.Cpm.LocalEventHandlers
     /// Handles order deletion: refuses it while any production plan shares the order's part
     /// project, otherwise deletes the order's detail lines.
     /// </summary>
-    public class CpmOrderlLocalEventHandler : ILocalEventHandler<EntityDeletedEventData<CpmOrder>>, ITransientDependency
+    public class CpmOrderLocalEventHandler : ILocalEventHandler<EntityDeletedEventData<CpmOrder>>, ITransientDependency
     {
         private readonly ICpmOrderDetailRepository _orderDetailRepository;
         private readonly ICpmRecordPlanRepository _planRepository;
-        public CpmOrderlLocalEventHandler(ICpmOrderDetailRepository orderDetailRepository, ICpmRecordPlanRepository planRepository)
+        public CpmOrderLocalEventHandler(ICpmOrderDetailRepository orderDetailRepository, ICpmRecordPlanRepository planRepository)
         {
             _orderDetailRepository = orderDetailRepository;
             _planRepository = planRepository;
@@ -30,10 +30,10 @@ namespace Zalvotia.Ics.Cpm.LocalEventHandlers
             if (order.IsDeleted)
             {
                 var queryable = (await _planRepository.GetQueryableAsync()).Where(x => x.PartProjectId == order.PartProjectId);
-                var list =await  _planRepository.AsyncExecuter.CountAsync(queryable);
+                var count =await  _planRepository.AsyncExecuter.CountAsync(queryable);
                 // Any plan with the same PartProjectId blocks deletion; throwing here aborts the
                 // delete so the order stays.
-                if (list >0)
+                if (count >0)
                 {
                     throw new UserFriendlyException("该委托单已被【生产计划】引用，无法删除！", null, null, null, LogLevel.Warning);
                 }

@@ -14,7 +14,7 @@ namespace Zalvotia.Ics.Electric.LocalEventHandlers
     /// Refuses deleting an order still referenced by a production plan; otherwise removes the
     /// order's lines along with it.
     /// </summary>
-    public class CpmOrderlLocalEventHandler :
+    public class CpmOrderLocalEventHandler :
         ILocalEventHandler<EntityDeletedEventData<CpmOrder>>,
 
         ITransientDependency
@@ -24,7 +24,7 @@ namespace Zalvotia.Ics.Electric.LocalEventHandlers
         private readonly ICpmOrderDetailRepository _orderDetailRepository;
         private readonly ICpmRecordPlanRepository _planRepository;
 
-        public CpmOrderlLocalEventHandler(
+        public CpmOrderLocalEventHandler(
             ICpmComponentRepository componentAppRepository,
             ICpmOrderRepository orderRepository,
             ICpmOrderDetailRepository orderDetailRepository,
