@@ -62,7 +62,7 @@ namespace Zalvotia.Ics.Cpm.DropBarges
             var record = await _recordRepository.GetAsync((Guid)dto.RecordId);
             // The component type code comes from the order detail linked through the record, so
             // reading one detail costs three extra lookups.
-            var orderDetail = await _orderDetailRepository.GetAsync((Guid)record.DetailOrderId);
+            var orderDetail = await _orderDetailRepository.GetAsync(record.DetailOrderId);
             dto.BillCode = bill.Code;
             dto.ComponentTypeCode = orderDetail.Code;
             return dto;

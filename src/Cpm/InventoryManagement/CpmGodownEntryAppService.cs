@@ -92,8 +92,7 @@ namespace Zalvotia.Ics.Cpm.InventoryManagement
             input.OrderId = cpmComponent.OrderId;
             input.DetailOrderId = cpmComponent.OrderDetailId;
 
-            var godownEntryDto = await base.CreateAsync(input);
-            return godownEntryDto;
+            return await base.CreateAsync(input);
         }
 
 

@@ -84,9 +84,8 @@ namespace Zalvotia.Ics.Cpm.Reports;
                 item.UnitProjectName = unitProjectList.FirstOrDefault(x =>
                     x.Id == item.UnitProjectId)?.Name;
                 // Each order detail Id forms its own group upstream, so this match finds at most
-                // one entry. The (int) cast applies to every Count before the sum, and no match
-                // yields 0.
-                item.OrderCount = orderDetailList.Where(x=>x.Id==item.DetailOrderId).Sum(x =>(int) x.Count);
+                // one entry, and no match yields 0.
+                item.OrderCount = orderDetailList.Where(x=>x.Id==item.DetailOrderId).Sum(x => x.Count);
                 item.OrderCode = OrderList.FirstOrDefault(x => x.Id == item.OrderId)?.Code;
             });
             

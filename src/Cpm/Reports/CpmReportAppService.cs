@@ -172,7 +172,7 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
                 item.OrderCode = order.Code;
                 // Reported volume is 85% of the detail order's cubic metres, rounded to two
                 // places. For example, 2.0 becomes 1.7, and 1.23 becomes 1.05 (from 1.0455).
-                item.CubicMeter = (float)Math.Round((float)detailOrder.CubicMeter * 0.85f, 2);
+                item.CubicMeter = (float)Math.Round(detailOrder.CubicMeter * 0.85f, 2);
 
                 result.Add(item);
             }
@@ -324,7 +324,7 @@ public partial class CpmReportAppService : CpmAppService, ICpmReportAppService
 
                 item.OrderId = detailOrder.OrderId;
                 item.OrderCode = order.Code;
-                item.CubicMeter = (float)Math.Round((float)detailOrder.CubicMeter * 0.85f, 2);
+                item.CubicMeter = (float)Math.Round(detailOrder.CubicMeter * 0.85f, 2);
 
                 result.Add(item);
             }

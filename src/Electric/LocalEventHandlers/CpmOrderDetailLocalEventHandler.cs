@@ -54,9 +54,9 @@ namespace Zalvotia.Ics.Electric.LocalEventHandlers
             //判断是否删除了该委托单
             if (entity.IsDeleted)
             {
-                // A component in any state other than 0 blocks deletion of the order line; the
-                // exception aborts the handler before any renumbering or removal.
-                if (orderList.Where(x => x.CpmComponentState != 0).Count() > 0)
+                // A component in any state other than ToBeProduced blocks deletion of the order
+                // line; the exception aborts the handler before any renumbering or removal.
+                if (orderList.Where(x => x.CpmComponentState != CpmComponentState.ToBeProduced).Count() > 0)
                 {
                     throw new UserFriendlyException("该委托单已被【生产计划管理】引用，无法删除！");
                 }
@@ -91,7 +91,7 @@ namespace Zalvotia.Ics.Electric.LocalEventHandlers
                 }
                 else
                 {
-                    // New records start in state 0 with no planned or actual production time.
+                    // New records start ToBeProduced, with no planned or actual production time.
                     var c = new CpmComponent
                     {
                         TenantId = entity.TenantId,
@@ -104,7 +104,7 @@ namespace Zalvotia.Ics.Electric.LocalEventHandlers
                         Code = entity.Code,
                         ProjectInCodeNo = num++,
                         UniqueNo = UniqueData.GetRandomString(6, true, true, false, false, ""),
-                        CpmComponentState = 0,
+                        CpmComponentState = CpmComponentState.ToBeProduced,
                         PlanProduceTime = null,
                         ProduceTime = null,
                         Instar = null,
