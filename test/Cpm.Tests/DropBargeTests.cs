@@ -17,7 +17,7 @@ public class DropBargeTests : CpmTestBase
     private Task<CpmDropBargeBillDto> BillAsync(Guid componentId, DateTime time) => CallAsync<CpmDropBargeBillAppService, CpmDropBargeBillDto>(
         s => s.CreateAsync(new CreateCpmDropBargeBillDto { CpmComponentId = componentId, RecordTime = time, Code = "mine" }));
 
-    [Fact] // job 9
+    [Fact]
     public async Task Bill_ships_component_generates_code_and_lists_the_joined_page()
     {
         var (order, detail) = await CreateOrderAsync("D-1", 3);
@@ -50,7 +50,7 @@ public class DropBargeTests : CpmTestBase
         Assert.Equal((1L, bill3.Id), (filtered.TotalCount, Assert.Single(filtered.Items).Id));
     }
 
-    [Fact] // job 10
+    [Fact]
     public async Task Bill_details_carry_codes_and_offer_only_unselected_records_of_the_bill_unit()
     {
         await CreateOrderAsync("E-1", 2);

@@ -26,7 +26,7 @@ using Zalvotia.Ics.PrefabricationYard.Pedestals;
 
 namespace Zalvotia.Ics.Cpm.Tests;
 
-/// <summary>Jobs 15–22: the local event handlers and the distributed entity events, through the app services.</summary>
+/// <summary>The local event handlers and the distributed entity events, through the app services.</summary>
 public class EventHandlerTests : CpmTestBase
 {
     private List<object> Delivered => Events.Events;
@@ -45,7 +45,7 @@ public class EventHandlerTests : CpmTestBase
         CallAsync<CpmRecordAppService, CpmRecordDto>(s => s.CreateAsync(new CreateCpmRecordDto
             { CpmComponentId = componentId, RecordTime = DateTime.Now, PedestalId = PedestalId }));
 
-    [Fact] // job 15
+    [Fact]
     public async Task Order_delete_soft_deletes_its_details_and_their_components()
     {
         var (order, detail) = await CreateOrderAsync("D-1", 2);
@@ -61,7 +61,7 @@ public class EventHandlerTests : CpmTestBase
         Assert.Empty(await ComponentsAsync("D-1"));
     }
 
-    [Fact] // job 16
+    [Fact]
     public async Task Components_follow_the_summed_count_of_the_code_details()
     {
         var (order, first) = await CreateOrderAsync("C-1", 3);
@@ -91,7 +91,7 @@ public class EventHandlerTests : CpmTestBase
         Assert.Contains(last.UniqueNo, initial);
     }
 
-    [Fact] // job 17
+    [Fact]
     public async Task Record_puts_the_component_on_the_pedestal_and_its_delete_takes_it_back()
     {
         await CreateOrderAsync("R-1", 2);
@@ -123,7 +123,7 @@ public class EventHandlerTests : CpmTestBase
         Assert.Equal(component.Id, (await PedestalAsync()).ComponentId);
     }
 
-    [Fact] // job 18
+    [Fact]
     public async Task Plan_delete_returns_the_component_to_be_produced()
     {
         await CreateOrderAsync("P-1", 1);
@@ -140,7 +140,7 @@ public class EventHandlerTests : CpmTestBase
             && e.ComponentCode == "P-1" && e.UniqueNo == component.UniqueNo && e.ProjectInCodeNo == 1 && e.NewComponentType == "Beam");
     }
 
-    [Fact] // job 19
+    [Fact]
     public async Task Report_counts_are_published_after_the_plan_and_the_record()
     {
         await CreateOrderAsync("K-1", 1);
@@ -172,7 +172,7 @@ public class EventHandlerTests : CpmTestBase
         Assert.Equal(2, Delivered.OfType<CpmReportCountEto>().Count());
     }
 
-    [Fact] // job 20
+    [Fact]
     public async Task Material_counts_follow_the_remaining_receipts_and_consumptions()
     {
         var materialId = (await CallAsync<CpmMaterialAppService, CpmMaterialDto>(s => s.CreateAsync(new CreateCpmMaterialDto
@@ -206,7 +206,7 @@ public class EventHandlerTests : CpmTestBase
         Assert.Equal((100, 0, 100), (m.InCount, m.OutCount, m.Count));
     }
 
-    [Fact] // job 21
+    [Fact]
     public async Task Godown_entry_and_bill_are_published_with_component_codes_and_storage()
     {
         await CreateOrderAsync("G-1", 1);
@@ -229,7 +229,7 @@ public class EventHandlerTests : CpmTestBase
         Assert.Contains(bills, e => e.NewComponentType == "Beam" && e.ProjectInCodeNo == 1);
     }
 
-    [Fact] // job 22
+    [Fact]
     public async Task Entity_events_of_orders_details_entries_and_bills_are_published_after_commit_only()
     {
         var (order, detail) = await CreateOrderAsync("E-1", 1);
@@ -280,7 +280,7 @@ public class EventHandlerTests : CpmTestBase
         Assert.NotNull(await CallAsync<TRepository, TEntity>(r => r.GetAsync(id)));
     }
 
-    [Fact] // refusals of jobs 15–18
+    [Fact]
     public async Task Deletes_are_refused_while_later_stages_depend_on_the_row()
     {
         var (order, detail) = await CreateOrderAsync("X-1", 1);

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Zalvotia.Ics.Cpm.Tests;
 
-/// <summary>Job 23: the host program started as a user does, answering over HTTP.</summary>
+/// <summary>The host program started as a user does, answering over HTTP.</summary>
 public class HostTests
 {
     [Fact]

@@ -11,7 +11,7 @@ public class InventoryTests : CpmTestBase
 {
     private static readonly DateTime T = RecordTests.T;
 
-    [Fact] // job 6
+    [Fact]
     public async Task Godown_entry_warehouses_component_generates_code_and_names_the_yard_storage()
     {
         var (order, detail) = await CreateOrderAsync("G-1", 1);
@@ -49,7 +49,7 @@ public class InventoryTests : CpmTestBase
         Assert.Equal(1, (await List(new())).TotalCount);
     }
 
-    [Fact] // job 7
+    [Fact]
     public async Task Godown_entry_details_filter_by_bill_and_component()
     {
         Guid bill1 = Guid.NewGuid(), bill2 = Guid.NewGuid(), comp1 = Guid.NewGuid(), comp2 = Guid.NewGuid();
@@ -68,7 +68,7 @@ public class InventoryTests : CpmTestBase
         Assert.Equal(new[] { d1.Id }, await Ids(new() { BillId = bill2 }));
     }
 
-    [Fact] // job 8
+    [Fact]
     public async Task Component_types_filter_by_text_and_code_and_list_all()
     {
         Task<CpmNewComponentTypeDto> Create(string text, string code) => CallAsync<CpmNewComponentTypeAppService, CpmNewComponentTypeDto>(

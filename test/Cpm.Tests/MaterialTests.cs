@@ -10,7 +10,7 @@ public class MaterialTests : CpmTestBase
     private Task<CpmMaterialDto> MaterialAsync(string name, string code, string model) => CallAsync<CpmMaterialAppService, CpmMaterialDto>(
         s => s.CreateAsync(new CreateCpmMaterialDto { Name = name, Code = code, Model = model }));
 
-    [Fact] // job 11
+    [Fact]
     public async Task Materials_filter_by_name_code_and_model_and_list_all()
     {
         var cement = await MaterialAsync("Cement", "M-1", "P42.5");
@@ -28,7 +28,7 @@ public class MaterialTests : CpmTestBase
         Assert.Equal("Sand", Assert.Single(all.Items).Name);
     }
 
-    [Fact] // job 12
+    [Fact]
     public async Task Material_receipts_carry_material_name_and_filter_by_agent_and_material()
     {
         var cement = await MaterialAsync("Cement", "M-1", "P42.5");
@@ -49,7 +49,7 @@ public class MaterialTests : CpmTestBase
         Assert.Equal(new[] { "Wang" }, await Agents(new() { MaterialId = cement.Id }));
     }
 
-    [Fact] // job 13
+    [Fact]
     public async Task Material_consumption_carries_material_name_and_filters_by_agent_and_material()
     {
         var cement = await MaterialAsync("Cement", "M-1", "P42.5");

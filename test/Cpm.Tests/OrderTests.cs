@@ -22,7 +22,7 @@ public class OrderTests : CpmTestBase
     private Task<T> Orders<T>(Func<CpmOrderAppService, Task<T>> f) => CallAsync(f);
     private Task<T> Details<T>(Func<CpmOrderDetailAppService, Task<T>> f) => CallAsync(f);
 
-    [Fact] // job 1
+    [Fact]
     public async Task Orders_carry_names_filter_and_list_all_by_project()
     {
         var other = await OrderAsync("X-9", Project2, OtherPartProjectId);
@@ -66,7 +66,7 @@ public class OrderTests : CpmTestBase
         await Assert.ThrowsAsync<EntityNotFoundException>(() => Orders(s => s.GetAsync(first.Id)));
     }
 
-    [Fact] // job 2
+    [Fact]
     public async Task Order_details_carry_order_code_list_oldest_first_and_give_distinct_codes()
     {
         var (order, d1) = await CreateOrderAsync("C-1", 1);

@@ -16,7 +16,7 @@ public class RecordTests : CpmTestBase
     private Task<CpmRecordDto> RecordAsync(Guid componentId) => CallAsync<CpmRecordAppService, CpmRecordDto>(s => s.CreateAsync(
         new CreateCpmRecordDto { CpmComponentId = componentId, RecordTime = T, PedestalId = PedestalId, ProjectId = Guid.NewGuid() }));
 
-    [Fact] // job 3
+    [Fact]
     public async Task Plan_moves_component_to_planning_and_list_joins_order_detail_and_component()
     {
         var order = await CallAsync<CpmOrderAppService, CpmOrderDto>(s => s.CreateAsync(new CreateCpmOrderDto
@@ -52,7 +52,7 @@ public class RecordTests : CpmTestBase
         }
     }
 
-    [Fact] // job 4
+    [Fact]
     public async Task Record_moves_component_to_production_on_its_pedestal_with_names_and_codes()
     {
         var (order, detail) = await CreateOrderAsync("R-1", 2);
@@ -76,7 +76,7 @@ public class RecordTests : CpmTestBase
             s => s.GetAllListAsync(ProjectId, OrderTests.Unit2))).Items);
     }
 
-    [Fact] // job 5
+    [Fact]
     public async Task Lashed_records_take_names_through_their_record_and_filter_by_state_and_inspector()
     {
         await CreateOrderAsync("L-1", 1);
