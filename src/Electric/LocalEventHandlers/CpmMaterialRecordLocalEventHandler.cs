@@ -34,11 +34,11 @@ namespace Zalvotia.Ics.Electric.LocalEventHandlers
 
             // The material lookup runs after mapping because it uses the MaterialId read from the
             // Eto.
-            var c = await _materialRepository.GetAsync(eto.MaterialId).ConfigureAwait(false);
-            if (c != null)
+            var material = await _materialRepository.GetAsync(eto.MaterialId).ConfigureAwait(false);
+            if (material != null)
             {
-                eto.MaterialCode = c.Code;
-                eto.MaterialName = c.Name;
+                eto.MaterialCode = material.Code;
+                eto.MaterialName = material.Name;
             }
             // Published even without a matching material, leaving MaterialCode and MaterialName
             // unfilled.
